@@ -1,0 +1,7 @@
+namespace Cylarel.Server
+{
+	public interface ILogFormatter
+	{
+		string Format(LogRecord record);
+	}
+}

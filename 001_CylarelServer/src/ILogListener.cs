@@ -1,0 +1,8 @@
+namespace Cylarel.Server
+{
+	public interface ILogListener
+	{
+		void Publish(LogRecord record);
+		ILogFormatter Formatter{get; set;}
+	}
+}
