@@ -52,6 +52,10 @@ public class ClientRegistrator: MarshalByRefObject
           }  
 			  }
       }
+      else
+      {
+        listenerIP = null;
+      }
     }
     return listenerIP;
   }

@@ -83,7 +83,14 @@ using System.IO;
     {
       if (logFileInfo != null)
       {
-        writer.Close();
+        try
+        {
+          writer.Close();
+        }
+        catch (ObjectDisposedException)
+        {
+          // The file stream may be finalized before its writer.
+        }
       }
     }
 
@@ -172,6 +179,7 @@ using System.IO;
     {
       if (logFileInfo != null)
       {
+        logFileInfo.Refresh();
         if (logFileInfo.Length > maxFileSize
             || logFileInfo.CreationTime.Date != DateTime.Now.Date)
         {

@@ -87,7 +87,7 @@ using System.Collections;
         commonLogger.Write(level, message);
       }
     }
-    public static void CommonWrite(LogLevel level, string message, object [] parameters)
+    public static void CommonWrite(LogLevel level, string message, params object [] parameters)
     {
       if (commonLogger != null)
       {

@@ -11,7 +11,13 @@ using System.Xml;
     public enum ThreadingModel
     {
       Fixed,
-      Balansing
+      Balansing,
+      Userbound,
+      OnePerProcessor,
+      Thread,
+      Queued,
+      Threading,
+      ThreadPool
     }
 
     private SortedList            processors = new SortedList();
@@ -100,7 +106,7 @@ using System.Xml;
         start = DateTime.Now;
         while (queue.Count == 0  && !isStopped) 
         {
-          Monitor.Wait(queue);
+          Monitor.Wait(queue.SyncRoot);
         }
         if (!isStopped)
         {
@@ -146,7 +152,7 @@ using System.Xml;
                 processor.Start();
               }
             }
-            Monitor.Pulse(queue);
+            Monitor.Pulse(queue.SyncRoot);
           }
         }
       }
@@ -157,7 +163,7 @@ using System.Xml;
       lock(queue.SyncRoot)
       {
         queue.Enqueue(obj);
-        Monitor.Pulse(queue);
+        Monitor.Pulse(queue.SyncRoot);
       }
     }
     public virtual void Start()
@@ -191,7 +197,7 @@ using System.Xml;
 
       lock(queue.SyncRoot)
       {
-        Monitor.PulseAll(queue);
+        Monitor.PulseAll(queue.SyncRoot);
       }
     }
     public virtual XmlDocument GetStat()

@@ -616,10 +616,10 @@ namespace Cylarel.Server
             Client client = new Client(new IPEndPoint(Dns.Resolve(ip).AddressList[0], targetPort));
             reg.AssignClient(client);
             sendClients[server + ":" + port.ToString()] = client;
+            result = true;
           }
 
         }
-        result = true;
 
       }
       catch (Exception e)

@@ -1,0 +1,225 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using Cylarel.Server;
+using Cylarel.WinComponents;
+using Xunit;
+
+namespace Tests
+{
+	public class LoggingTests
+	{
+		static DefaultLogFormatter WithResource()
+		{
+			return new DefaultLogFormatter("Tests.LogMessages", typeof(LoggingTests).Assembly, CultureInfo.InvariantCulture);
+		}
+
+		[Fact]
+		public void LoggerPublishesThroughItsListenersWithTheResourceTexts()
+		{
+			string dir = Wait.TempDir();
+			TextBox textBox = new TextBox();
+			Logger logger = new Logger();
+			logger.AddListener(new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.INFORMATION, WithResource()));
+			logger.AddListener(new TextBoxLogListener(textBox, WithResource(), LogLevel.INFORMATION));
+			logger.Start();
+			logger.Write(LogLevel.INFORMATION, "Greeting", new object[] { "World", 2 });
+			logger.Write(LogLevel.TRACE, "Greeting", new object[] { "hidden", 0 });
+			Wait.Until(() => textBox.Text.Contains("World"), "the text box line");
+			logger.Stop();
+
+			string file = Path.Combine(dir, "app_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+			string text = File.ReadAllText(file);
+			Assert.Contains(" Info Hello World and 2", text);
+			Assert.DoesNotContain("hidden", text);
+			Assert.Contains(" Info Hello World and 2" + Environment.NewLine, textBox.Text);
+			Assert.DoesNotContain("hidden", textBox.Text);
+		}
+
+		[Fact]
+		public void FormatterWithoutResourceFallsBackToTheKeys()
+		{
+			DefaultLogFormatter plain = new DefaultLogFormatter();
+			Assert.EndsWith(" LogLevelWARNING Greeting", plain.Format(new LogRecord(LogLevel.WARNING, "Greeting")));
+			Assert.EndsWith(" LogLevelERROR Exception: System.InvalidOperationException boom",
+				plain.Format(new LogRecord(LogLevel.ERROR, new InvalidOperationException("boom"))));
+			Assert.EndsWith(" Failure: System.InvalidOperationException boom",
+				WithResource().Format(new LogRecord(LogLevel.ERROR, new InvalidOperationException("boom"))));
+			Assert.EndsWith(" LogLevelTRACE Unknown 7", WithResource().Format(new LogRecord(LogLevel.TRACE, "Unknown {0}", new object[] { 7 })));
+		}
+
+		[Fact]
+		public void LevelModesHigherOnlyAndList()
+		{
+			FileLogListener listener = new FileLogListener(Path.Combine(Wait.TempDir(), "x.log"), LogLevel.WARNING);
+			LogRecord error = new LogRecord(LogLevel.ERROR, "e");
+			LogRecord warning = new LogRecord(LogLevel.WARNING, "w");
+			LogRecord trace = new LogRecord(LogLevel.TRACE, "t");
+
+			Assert.True(listener.CheckLevel(error));
+			Assert.True(listener.CheckLevel(warning));
+			Assert.False(listener.CheckLevel(trace));
+
+			listener.CheckLevelMode = AbstractLogListener.ONLY;
+			Assert.False(listener.CheckLevel(error));
+			Assert.True(listener.CheckLevel(warning));
+
+			listener.CheckLevelMode = AbstractLogListener.LIST;
+			Assert.False(listener.CheckLevel(warning));
+			listener.AddLevel(LogLevel.TRACE);
+			listener.AddLevel(LogLevel.ERROR);
+			Assert.True(listener.CheckLevel(trace));
+			Assert.True(listener.CheckLevel(error));
+			Assert.False(listener.CheckLevel(warning));
+			listener.RemoveLevel(LogLevel.TRACE);
+			Assert.False(listener.CheckLevel(trace));
+
+			listener.CheckLevelMode = AbstractLogListener.HIGHER;
+			listener.Level = LogLevel.ALL;
+			Assert.True(listener.CheckLevel(new LogRecord(LogLevel.HIGH_TRACE, "h")));
+			Assert.Same(LogLevel.ALL, LogLevel.GetLevel(8));
+		}
+
+		[Fact]
+		public void FileRotatesBySizeIntoNumberedFiles()
+		{
+			string dir = Wait.TempDir();
+			string day = DateTime.Now.ToString("yyyyMMdd");
+			FileLogListener listener = new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.ALL, 60L);
+			for (int i = 0; i < 3; i++)
+				listener.Publish(new LogRecord(LogLevel.INFORMATION, "record number " + i + " with some padding text"));
+
+			Assert.Contains("record number 0", File.ReadAllText(Path.Combine(dir, "app_" + day + ".log")));
+			Assert.Contains("record number 1", File.ReadAllText(Path.Combine(dir, "app_" + day + "_01.log")));
+			Assert.Contains("record number 2", File.ReadAllText(Path.Combine(dir, "app_" + day + "_02.log")));
+
+			// A new listener finds the full files of the day and goes on after them.
+			FileLogListener next = new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.ALL, 60L);
+			next.Publish(new LogRecord(LogLevel.INFORMATION, "after restart"));
+			Assert.Contains("after restart", File.ReadAllText(Path.Combine(dir, "app_" + day + "_03.log")));
+		}
+
+		[Fact]
+		public void FileRotatesWhenTheDayChangesAndKeepsMaxFilesCount()
+		{
+			string dir = Wait.TempDir();
+			string old = Path.Combine(dir, "old.log");
+			File.WriteAllText(old, "old");
+			File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
+			FileLogListener listener = new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.ALL, (uint)2);
+			listener.Publish(new LogRecord(LogLevel.INFORMATION, "first day"));
+			string current = Path.Combine(dir, "app_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+			Assert.True(File.Exists(old));
+
+			File.SetLastWriteTime(current, DateTime.Now.AddDays(-1));
+			listener.Publish(new LogRecord(LogLevel.INFORMATION, "next day"));
+
+			Assert.False(File.Exists(old));
+			Assert.Contains("next day", File.ReadAllText(current));
+		}
+	}
+
+	public class RecordingProcessor : AbstractProcessor
+	{
+		public static ArrayList Messages = ArrayList.Synchronized(new ArrayList());
+
+		public RecordingProcessor(QueueManager queueManager, SortedList processors) : base(queueManager, processors)
+		{
+		}
+
+		public override void Process(object message)
+		{
+			TCPServer.SendReceiveElement element = message as TCPServer.SendReceiveElement;
+			if (element != null)
+			{
+				Messages.Add(element.message);
+				if (element.message == "<Ping/>")
+					element.client.Send("<Pong/>");
+			}
+			else
+			{
+				Messages.Add(message);
+			}
+		}
+	}
+
+	public class QueueManagerTests
+	{
+		[Fact]
+		public void ProcessorsTakeTheQueuedMessagesUntilStopped()
+		{
+			RecordingProcessor.Messages.Clear();
+			QueueManager queue = new QueueManager(typeof(RecordingProcessor), 2);
+			queue.Start();
+			for (int i = 0; i < 5; i++)
+				queue.Enqueue(i);
+			Wait.Until(() => RecordingProcessor.Messages.Count == 5, "five messages");
+			Assert.Equal(new object[] { 0, 1, 2, 3, 4 }, RecordingProcessor.Messages.ToArray().OrderBy(o => (int)o).ToArray());
+
+			XmlElement stat = queue.GetStat().DocumentElement;
+			Assert.Equal("Fixed", stat.GetAttribute("ThreadingModel"));
+			Assert.Equal("2", stat.GetAttribute("ProcessorsCount"));
+			Assert.Equal("False", stat.GetAttribute("Stopped"));
+			Assert.Equal("0", stat.GetAttribute("QueueDepth"));
+
+			queue.Stop();
+			Assert.Equal("True", queue.GetStat().DocumentElement.GetAttribute("Stopped"));
+			Assert.Null(queue.Dequeue());
+		}
+	}
+
+	public class Refuser : ICheckCredential
+	{
+		public bool CheckCredential(string credential) { return credential == "<Login/>"; }
+		public bool CanLogout(string logout) { return true; }
+	}
+
+	public class TcpPeer : MarshalByRefObject
+	{
+		TCPServer server;
+
+		public void Start(int port)
+		{
+			server = new TCPServer(typeof(RecordingProcessor), port, 1);
+			server.CredentialProcessor = new Refuser();
+			server.Start();
+		}
+		public bool Login(int port, string login) { return server.InitiateClient("localhost", port, login); }
+		public void SendTo(int port, string message) { server.SendTo("localhost", port, message); }
+		public void SendToAll(string message) { server.SendToAll(message); }
+		public void Logout(int port) { server.StopClient("localhost", port, "<Logout/>"); }
+		public string[] Messages() { return RecordingProcessor.Messages.ToArray().Cast<string>().ToArray(); }
+	}
+
+	public class TCPServerTests
+	{
+		[Fact]
+		public void MessagesTravelBothWaysAndStopAfterLogout()
+		{
+			using (Isolated<TcpPeer> peer = new Isolated<TcpPeer>())
+			{
+				TcpPeer server = peer.Value;
+				server.Start(6101);
+				Assert.True(server.Login(6101, "<Login/>"));
+
+				server.SendTo(6101, "<Ping/>");
+				Wait.Until(() => server.Messages().Contains("<Pong/>"), "the answer");
+				server.SendToAll("<All/>");
+				Wait.Until(() => server.Messages().Contains("<All/>"), "SendToAll");
+
+				server.Logout(6101);
+				server.SendTo(6101, "<Late/>");
+				Thread.Sleep(1500);
+				Assert.DoesNotContain("<Late/>", server.Messages());
+				Assert.Equal(new[] { "<Ping/>", "<Pong/>", "<All/>" }, server.Messages());
+
+				Assert.False(server.Login(6101, "<Intruder/>"));
+			}
+		}
+	}
+}

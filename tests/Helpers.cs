@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// The programs keep their TCPServer in static fields and register .NET Remoting channels
+	/// that stay for the life of an AppDomain, so each party of a test lives in a domain of its own.
+	/// </summary>
+	public sealed class Isolated<T> : IDisposable where T : MarshalByRefObject
+	{
+		private AppDomain domain;
+		public readonly T Value;
+
+		public Isolated()
+		{
+			domain = AppDomain.CreateDomain(typeof(T).Name + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+			Value = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+		}
+
+		public void Dispose()
+		{
+			try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
+		}
+	}
+
+	public static class Wait
+	{
+		public static void Until(Func<bool> condition, string what, int seconds = 20)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!condition())
+			{
+				if (DateTime.Now > end)
+					Assert.Fail("Timed out waiting for " + what);
+				Thread.Sleep(100);
+			}
+		}
+
+		public static string TempDir()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "ralmefen-tests", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+	}
+}
