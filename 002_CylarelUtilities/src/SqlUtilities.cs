@@ -5,8 +5,6 @@ using System.Data.OleDb;
 using System.Data.Odbc;
 using System.Windows.Forms;
 using System.Collections;
-using Cylarel.Aplicacion;
-using Cylarel.ManejadorDatos;
 
 namespace Cylarel.Utilities
 {

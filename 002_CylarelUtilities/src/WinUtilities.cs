@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
-using Cylarel.Aplicacion;
-using Cylarel.ManejadorDatos;
 
 namespace Cylarel.Utilities
 {
@@ -52,7 +50,14 @@ namespace Cylarel.Utilities
 
 		public static void ComboBoxAutoComplete(ComboBox combo, char symbol)
 		{
-			string autocomplete = combo.SelectedText + symbol;
+			string autocomplete = combo.Text.Substring(0, combo.SelectionStart) + symbol;
+			int index = combo.FindString(autocomplete);
+			if (index >= 0)
+			{
+				combo.SelectedIndex = index;
+				combo.SelectionStart = autocomplete.Length;
+				combo.SelectionLength = combo.Text.Length - autocomplete.Length;
+			}
 		}
 	}
 }
