@@ -37,6 +37,7 @@ namespace Tests
 			{
 				if (DateTime.Now > end)
 					Assert.Fail("Timed out waiting for " + what);
+				System.Windows.Forms.Application.DoEvents();
 				Thread.Sleep(100);
 			}
 		}

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 using System.Collections;
 using System.Xml;
 using System.Windows.Forms;
@@ -369,6 +371,7 @@ namespace ScriptRunningEngine
 				case "Script":
 				case "Function":
 				case "Collection":
+				case "Call":
 					idAttribute = "Name";
 					break;
 				case "Test":
@@ -787,6 +790,81 @@ namespace ScriptRunningEngine
 
 		public TestRunner(XmlElement test, string baseUrl, CookieContainer container, int timeout, Variables variables, Statistic stat) : this(test, baseUrl, container, timeout, variables, stat, "", 0)
 		{
+		}
+
+		/// <summary>
+		/// Sends one request to URL (relative to the base URL) with its Method and the text of its
+		/// Data child as form data, then checks its Validators and takes its Set values from the
+		/// response. Only a response that arrived is timed.
+		/// </summary>
+		public override void Execute()
+		{
+			if (!statistic.ShouldBeStopped())
+			{
+				// Variables are resolved in this step's own copy, so the script keeps its names.
+				variables.GetValues(scriptElement, function, functionLevel, true);
+				statistic.Write(LogLevel.TRACE, "Test: " + scriptElement.GetAttribute("ID") + " " + scriptElement.GetAttribute("URL"));
+				XmlElement delayDefinition = (XmlElement) scriptElement.SelectSingleNode("Delay");
+				if (delayDefinition != null)
+				{
+					delay = new Delay(delayDefinition, variables, function, functionLevel);
+					delay.SleepBefore();
+				}
+
+				string response = null;
+				try
+				{
+					HttpWebRequest request = (HttpWebRequest) WebRequest.Create(new Uri(new Uri(baseUrl), scriptElement.GetAttribute("URL")));
+					request.Method = scriptElement.HasAttribute("Method") ? scriptElement.GetAttribute("Method") : "GET";
+					request.CookieContainer = container;
+					request.Timeout = timeout;
+					DateTime start = DateTime.Now;
+					XmlNode data = scriptElement.SelectSingleNode("Data");
+					if (data != null)
+					{
+						byte[] body = Encoding.UTF8.GetBytes(data.InnerText);
+						request.ContentType = "application/x-www-form-urlencoded";
+						request.ContentLength = body.Length;
+						using (Stream stream = request.GetRequestStream())
+						{
+							stream.Write(body, 0, body.Length);
+						}
+					}
+					using (WebResponse webResponse = request.GetResponse())
+					using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
+					{
+						response = reader.ReadToEnd();
+					}
+					statistic.UpdateStatistic(scriptElement, start, DateTime.Now);
+				}
+				catch (WebException exception)
+				{
+					statistic.Error(scriptElement, exception);
+				}
+				catch (ProtocolViolationException exception)
+				{
+					statistic.Error(scriptElement, exception);
+				}
+				catch (FormatException exception)
+				{
+					statistic.Error(scriptElement, exception);
+				}
+
+				XmlElement validators = (XmlElement) scriptElement.SelectSingleNode("Validators");
+				if (validators != null)
+				{
+					new Validator(response, validators, statistic, variables, function, functionLevel).Validate();
+				}
+				XmlElement set = (XmlElement) scriptElement.SelectSingleNode("Set");
+				if (set != null)
+				{
+					variables.SetValues(set, response, function, functionLevel);
+				}
+				if (delay != null)
+				{
+					delay.SleepAfter();
+				}
+			}
 		}
 	}
 
