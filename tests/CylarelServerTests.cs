@@ -183,6 +183,8 @@ namespace Tests
 	{
 		TCPServer server;
 
+		public override object InitializeLifetimeService() { return null; }
+
 		public void Start(int port)
 		{
 			server = new TCPServer(typeof(RecordingProcessor), port, 1);

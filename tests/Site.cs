@@ -31,6 +31,8 @@ namespace Tests
 			new Thread(Serve) { IsBackground = true }.Start();
 		}
 
+		public override object InitializeLifetimeService() { return null; }
+
 		public Hit[] Hits { get { lock (hits) return hits.ToArray(); } }
 		public int Count(string path) { return Hits.Count(h => h.Path == path); }
 		public string[] Queries(string path) { return Hits.Where(h => h.Path == path).Select(h => h.Query).ToArray(); }

@@ -8,7 +8,7 @@ using Cylarel.Server;
 using Cylarel.Utilities;
 using Cylarel.WinComponents;
 using ScriptRunningEngine;
-using ScriptRunningEngine.Statistic;
+using static ScriptRunningEngine.Statistic;
 
 namespace RALMEFENMaster
 {
@@ -133,6 +133,13 @@ namespace RALMEFENMaster
 			masterRow.IPAddress = System.Net.Dns.Resolve(masterRow.Name).AddressList[0].ToString();
 			masterRow.State = "Active";
 			this.runnersList.Master.Rows.Add(masterRow);
+
+			// Mono builds a related binding such as "Script.ScriptRunner" only while its parent
+			// table has a row (it reads the parent's Current); once built, it follows the parent.
+			RunnersList.ScriptRow bindingPrimer = runnersList.Script.AddScriptRow(masterRow, "", 0, 0, 0, 0, 0);
+			this.BindingContext[runnersList, "Script.ScriptRunner"].SuspendBinding();
+			this.BindingContext[runnersList, "Script.ScriptRunner"].ResumeBinding();
+			runnersList.Script.RemoveScriptRow(bindingPrimer);
 
 			// Initialize update Queue
 		
@@ -634,7 +641,7 @@ namespace RALMEFENMaster
 		static void Main() 
 		{
 			string execPath = System.Windows.Forms.Application.ExecutablePath;
-			int lastIndex = execPath.LastIndexOf("\\");
+			int lastIndex = execPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 			if (lastIndex != -1)
 			{
 				execPath = execPath.Substring(0, lastIndex + 1);

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Xml;
 using Cylarel.Server;
-using ScriptRunningEngine.Statistic;
+using static ScriptRunningEngine.Statistic;
 
 namespace RALMEFENMaster {
 	public class TCPMessageProcessor:AbstractProcessor {
