@@ -189,6 +189,7 @@ namespace Tests
 		{
 			server = new TCPServer(typeof(RecordingProcessor), port, 1);
 			server.CredentialProcessor = new Refuser();
+			server.LocalAddress = "localhost";
 			server.Start();
 		}
 		public bool Login(int port, string login) { return server.InitiateClient("localhost", port, login); }

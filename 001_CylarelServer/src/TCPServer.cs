@@ -249,7 +249,7 @@ namespace Cylarel.Server
 
       public void Start()
       {
-        IPAddress nw = Dns.Resolve(Dns.GetHostName()).AddressList[0];
+        IPAddress nw = Dns.Resolve(server.LocalAddress.Length > 0 ? server.LocalAddress : Dns.GetHostName()).AddressList[0];
         try
         {
 
@@ -369,6 +369,7 @@ namespace Cylarel.Server
     ICheckCredential credentialProcessor = null;
     TcpChannel baseChannel;
     string name = "Cylarel.TCPServer";
+    string localAddress = "";
     #endregion
 
     protected TCPServer()
@@ -471,6 +472,21 @@ namespace Cylarel.Server
       set
       {
         name = value;
+      }
+    }
+
+    /// <summary>
+    /// Gets and sets the host name or address the listeners take; the machine's name when empty
+    /// </summary>
+    public string LocalAddress
+    {
+      get
+      {
+        return localAddress;
+      }
+      set
+      {
+        localAddress = value;
       }
     }
 

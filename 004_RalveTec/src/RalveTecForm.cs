@@ -165,6 +165,7 @@ namespace RalveTec
 										QueueManager.ThreadingModel.Userbound, 1, 
 										QueueManager.ThreadingModel.OnePerProcessor, 1);
 			server.UserCount	= 5;
+			server.LocalAddress	= localAddress;
 			server["UpdatesQueue"]	= updates;
 			server.Start();
 			runUpdateThread		= true;

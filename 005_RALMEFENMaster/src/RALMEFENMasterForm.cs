@@ -185,6 +185,7 @@ namespace RALMEFENMaster
 			this.server = new TCPServer(tcpClientProcessorType, port, QueueManager.ThreadingModel.Thread, 
 				1, QueueManager.ThreadingModel.Queued, 1);
 			this.server["UpdateStatistic"] = updateStatistic;
+			this.server.LocalAddress = localAddress;
 			this.server.Start();
 			
 		}
