@@ -87,14 +87,20 @@ namespace Tests
 		}
 
 		/// <summary>A program's shipped config.xml, copied into a folder of its own and changed.</summary>
-		public static string Config(string program, Action<XmlDocument> change)
+		public static string Config(string program, Action<XmlDocument> change, string dir = null)
 		{
 			XmlDocument config = new XmlDocument();
-			config.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", program, "config.xml"));
+			config.Load(Path.Combine(ProgramFolder(program), "..", "..", "config.xml"));
 			change(config);
-			string dir = Wait.TempDir();
+			dir = dir ?? Wait.TempDir();
 			config.Save(Path.Combine(dir, "config.xml"));
 			return dir;
+		}
+
+		/// <summary>The folder that a program's build puts its executable in.</summary>
+		public static string ProgramFolder(string program)
+		{
+			return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", program, "bin", "Debug"));
 		}
 
 		public static void Set(XmlDocument config, string xpath, string attribute, string value)

@@ -6,7 +6,7 @@ using Cylarel.Server;
 using System.Reflection;
 using System.IO;
 using ScriptRunningEngine;
-using ScriptRunningEngine.Statistic;
+using static ScriptRunningEngine.Statistic;
 using Cylarel.Utilities;
 using System.Net;
 
@@ -112,9 +112,10 @@ namespace RALMEFENMasterService
 
 			int port = resources.getIntegerValue("TCPServer.Port", 5050);
 
-			resources.getString("TCPServer.LocalAddress", "");
+			string localAddress = resources.getString("TCPServer.LocalAddress", "");
 
 			server = new TCPServer(t, port, QueueManager.ThreadingModel.Threading, 1, QueueManager.ThreadingModel.ThreadPool, 1);
+			server.LocalAddress = localAddress;
 
 			server["UpdateQueue"] = updateQueue;
 			server["Resources"] = resources;

@@ -1,7 +1,7 @@
 using System;
 using Cylarel.Server;
 using ScriptRunningEngine;
-using ScriptRunningEngine.Statistic;
+using static ScriptRunningEngine.Statistic;
 using System.Xml;
 using System.Collections;
 using Cylarel.Utilities;

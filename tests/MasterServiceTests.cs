@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The service deployed into a folder of its own and started as its host starts it:
+	/// mono-service runs OnStart, and kill (SIGTERM) runs OnStop.
+	/// </summary>
+	public class MasterServiceTests : IDisposable
+	{
+		static int nextPort = 6400;
+		readonly int servicePort, adminPort;
+		readonly string dir, host = System.Net.Dns.GetHostName(), day = DateTime.Now.ToString("yyyyMMdd");
+		readonly Site site;
+		readonly Isolated<TcpPeer> admin = new Isolated<TcpPeer>();
+		readonly int pid;
+
+		public MasterServiceTests()
+		{
+			servicePort = nextPort++;
+			adminPort = nextPort++;
+			site = new Site(nextPort++);
+			admin.Value.Start(adminPort);
+			dir = Wait.TempDir();
+			foreach (string file in Directory.GetFiles(FormHost.ProgramFolder("006_RALMEFENMasterService")))
+				File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+			FormHost.Config("006_RALMEFENMasterService", config =>
+			{
+				FormHost.Set(config, "resources/TCPServer", "Port", servicePort.ToString());
+				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
+			}, dir);
+
+			ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:service.lock RALMEFENMasterService.exe");
+			start.WorkingDirectory = dir;
+			start.UseShellExecute = false;
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			Process.Start(start).WaitForExit();
+			Wait.Until(() => File.Exists(Path.Combine(dir, "service.lock")) && File.ReadAllText(Path.Combine(dir, "service.lock")).Trim().Length > 0, "the service's lock file");
+			pid = int.Parse(File.ReadAllText(Path.Combine(dir, "service.lock")).Trim());
+			Wait.Until(() => Log().Contains("TCP server starts on port " + servicePort), "OnStart");
+		}
+
+		public void Dispose()
+		{
+			Kill("-KILL");
+			admin.Dispose();
+			site.Dispose();
+		}
+
+		void Kill(string signal)
+		{
+			Process kill = Process.Start(new ProcessStartInfo("kill", signal + " " + pid) { UseShellExecute = false, RedirectStandardError = true });
+			kill.WaitForExit();
+		}
+
+		bool Running()
+		{
+			return Directory.Exists("/proc/" + pid);
+		}
+
+		string Log(string name = "RALMEFENMaster")
+		{
+			string file = Path.Combine(dir, "Log", name + "_" + day + ".log");
+			if (!File.Exists(file))
+				return "";
+			using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return reader.ReadToEnd();
+		}
+
+		string[] Received() { return admin.Value.Messages(); }
+
+		void Send(string message) { admin.Value.SendTo(servicePort, message); }
+
+		void Register()
+		{
+			Assert.True(admin.Value.Login(servicePort, "<Login/>"));
+			Send("<RegisterAdmin Name=\"Admin1\"/>");
+			Wait.Until(() => Received().Contains("<RegisterMaster Name=\"" + host + "\"/>"), "RegisterMaster");
+		}
+
+		string Script(string name, int runners, int runCount, string url)
+		{
+			return "<Script Name=\"" + name + "\" BaseURL=\"" + site.BaseURL + "\" Runners=\"" + runners + "\" RunCount=\"" + runCount + "\" LogLevel=\"5\">"
+				+ "<Test ID=\"1\" URL=\"" + url + "\"><Delay After=\"20\" AfterType=\"Constant\"/></Test></Script>";
+		}
+
+		/// <summary>ScriptRunner statuses from the service's Master document, as "script id status".</summary>
+		string[] Statuses()
+		{
+			int before = Received().Length;
+			Send("<GetStatistic />");
+			Wait.Until(() => Received().Skip(before).Any(m => m.StartsWith("<Master ")), "the Master document");
+			XmlDocument statistic = new XmlDocument();
+			statistic.LoadXml(Received().Skip(before).First(m => m.StartsWith("<Master ")));
+			Assert.Equal(host, statistic.DocumentElement.GetAttribute("Name"));
+			return statistic.SelectNodes("Master/Script/ScriptRunner").Cast<XmlElement>()
+				.Select(r => r.GetAttribute("Name") + " " + r.GetAttribute("ThreadId") + " " + r.GetAttribute("Status")).ToArray();
+		}
+
+		[Fact]
+		public void OnStartLogsAndTellsTheConfiguredAdmins()
+		{
+			Wait.Until(() => Received().Contains("<MasterActive Name=\"" + host + "\"/>"), "MasterActive");
+			Assert.Contains(" INFO Logger started", Log());
+		}
+
+		[Fact]
+		public void AdministratorsRegisterAndUnregister()
+		{
+			Register();
+			Wait.Until(() => Log().Contains(" registered"), "the registration in the log");
+			Send("<UnregisterAdmin Name=\"Admin1\"/>");
+			Wait.Until(() => Log().Contains(" unregistered"), "the unregistration in the log");
+			Kill("-TERM");
+			Wait.Until(() => !Running(), "the service's end");
+			Assert.DoesNotContain("<UnRegisterMaster/>", Received());
+		}
+
+		[Fact]
+		public void ScriptRunnersLogToTheirOwnFiles()
+		{
+			Register();
+			Send(Script("S", 2, 3, "xml"));
+			Wait.Until(() => Statuses().Count(s => s.EndsWith(" Finished")) == 2, "two finished runners");
+			Assert.Equal(6, site.Count("xml"));
+			foreach (string runner in new[] { "S_SR0", "S_SR1" })
+				Assert.Contains(" TRACE Test: 1 xml", Log(Path.Combine("Runners", runner)));
+
+			Send(Script("../../evil", 1, 1, "xml"));
+			Wait.Until(() => Log().Contains("Invalid script name: ../../evil"), "the refusal");
+			Assert.Equal(2, Statuses().Length);
+		}
+
+		[Fact]
+		public void UpdatesStatisticAndStopForOneRunnerOneScriptOrAll()
+		{
+			Register();
+			Send(Script("A", 2, 100000, "login"));
+			Send(Script("B", 1, 100000, "whoami"));
+			Send(Script("C", 1, 100000, "echo"));
+			Wait.Until(() => Statuses().Count(s => s.EndsWith(" Running")) == 4, "four running runners");
+
+			Send("<GetUpdates />");
+			Wait.Until(() => Received().Any(m => m.StartsWith("<Update XPath=\"Master[@Name=&quot;" + host + "&quot;]/Script[@Name=&quot;A&quot;]/ScriptRunner[@ThreadId=")), "the updates");
+
+			string firstOfA = Statuses().First(s => s.StartsWith("A ")).Split(' ')[1];
+			Send("<Stop Script=\"A\" ScriptRunner=\"" + firstOfA + "\"/>");
+			Wait.Until(() => Statuses().Contains("A " + firstOfA + " StoppedByUser"), "one runner stopped");
+			Assert.Equal(3, Statuses().Count(s => s.EndsWith(" Running")));
+			Send("<Stop Script=\"B\"/>");
+			Wait.Until(() => Statuses().Any(s => s.StartsWith("B ") && s.EndsWith(" StoppedByUser")), "script B stopped");
+			Assert.Equal(2, Statuses().Count(s => s.EndsWith(" Running")));
+			Send("<Stop/>");
+			Wait.Until(() => Statuses().All(s => s.EndsWith(" StoppedByUser")), "all stopped");
+		}
+
+		[Fact]
+		public void OnStopUnregistersFromTheAdminsAndStops()
+		{
+			Register();
+			Kill("-TERM");
+			Wait.Until(() => Received().Contains("<UnRegisterMaster/>"), "UnRegisterMaster");
+			Wait.Until(() => !Running(), "the service's end");
+			Assert.Contains(" INFO Logger stopped", Log());
+		}
+	}
+}
