@@ -22,8 +22,15 @@ namespace Tests
 			Value = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 		}
 
+		/// <summary>
+		/// Windows are disposed before their domain goes: Mono would otherwise finalize their X11
+		/// resources after the display is gone, which kills the process.
+		/// </summary>
 		public void Dispose()
 		{
+			FormHost host = Value as FormHost;
+			if (host != null)
+				host.Shutdown();
 			try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
 		}
 	}

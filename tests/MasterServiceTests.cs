@@ -43,7 +43,7 @@ namespace Tests
 			Process.Start(start).WaitForExit();
 			Wait.Until(() => File.Exists(Path.Combine(dir, "service.lock")) && File.ReadAllText(Path.Combine(dir, "service.lock")).Trim().Length > 0, "the service's lock file");
 			pid = int.Parse(File.ReadAllText(Path.Combine(dir, "service.lock")).Trim());
-			Wait.Until(() => Log().Contains("TCP server starts on port " + servicePort), "OnStart");
+			Wait.Until(() => Received().Contains("<MasterActive Name=\"" + host + "\"/>"), "MasterActive");
 		}
 
 		public void Dispose()
@@ -87,7 +87,7 @@ namespace Tests
 		string Script(string name, int runners, int runCount, string url)
 		{
 			return "<Script Name=\"" + name + "\" BaseURL=\"" + site.BaseURL + "\" Runners=\"" + runners + "\" RunCount=\"" + runCount + "\" LogLevel=\"5\">"
-				+ "<Test ID=\"1\" URL=\"" + url + "\"><Delay After=\"20\" AfterType=\"Constant\"/></Test></Script>";
+				+ "<Test ID=\"1\" URL=\"" + url + "\"><Delay After=\"500\" AfterType=\"Constant\"/></Test></Script>";
 		}
 
 		/// <summary>ScriptRunner statuses from the service's Master document, as "script id status".</summary>
@@ -106,8 +106,8 @@ namespace Tests
 		[Fact]
 		public void OnStartLogsAndTellsTheConfiguredAdmins()
 		{
-			Wait.Until(() => Received().Contains("<MasterActive Name=\"" + host + "\"/>"), "MasterActive");
 			Assert.Contains(" INFO Logger started", Log());
+			Assert.Contains(" INFO TCP server starts on port " + servicePort, Log());
 		}
 
 		[Fact]

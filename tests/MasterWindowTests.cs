@@ -164,9 +164,9 @@ namespace Tests
 		public void StopEndsOneRunnerOneScriptOrAll()
 		{
 			Register();
-			Send(Script("A", 2, 100000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"20\" AfterType=\"Constant\"/></Test>"));
-			Send(Script("B", 1, 100000, "<Test ID=\"1\" URL=\"whoami\"><Delay After=\"20\" AfterType=\"Constant\"/></Test>"));
-			Send(Script("C", 1, 100000, "<Test ID=\"1\" URL=\"echo\"><Delay After=\"20\" AfterType=\"Constant\"/></Test>"));
+			Send(Script("A", 2, 100000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test>"));
+			Send(Script("B", 1, 100000, "<Test ID=\"1\" URL=\"whoami\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test>"));
+			Send(Script("C", 1, 100000, "<Test ID=\"1\" URL=\"echo\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test>"));
 			Wait.Until(() => master.Value.Runners().Count(r => r.Contains(" Running ")) == 4, "four running runners");
 			string firstOfA = master.Value.Runners().First(r => r.StartsWith("A ")).Split(' ')[1];
 
@@ -179,7 +179,7 @@ namespace Tests
 			Assert.Equal(2, master.Value.Runners().Count(r => r.Contains(" Running ")));
 
 			Send("<Stop/>");
-			Wait.Until(() => master.Value.Runners().All(r => r.Contains(" StoppedByUser ")), "all stopped");
+			Wait.Until(() => master.Value.Runners().All(r => r.Contains(" StoppedByUser ")), "all stopped: " + string.Join(", ", master.Value.Runners()));
 		}
 
 		[Fact]
@@ -202,7 +202,7 @@ namespace Tests
 		{
 			Register();
 			Send(Script("Done", 1, 1, "<Test ID=\"1\" URL=\"xml\"/>"));
-			Send(Script("Long", 1, 100000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"20\" AfterType=\"Constant\"/></Test>"));
+			Send(Script("Long", 1, 100000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test>"));
 			Wait.Until(() => master.Value.Runners().Any(r => r.StartsWith("Done ") && r.Contains(" Finished ")) && master.Value.Runners().Any(r => r.StartsWith("Long ") && r.Contains(" Running ")), "the runners");
 			int done = int.Parse(master.Value.Runners().First(r => r.StartsWith("Done ")).Split(' ')[1]);
 			int running = int.Parse(master.Value.Runners().First(r => r.StartsWith("Long ")).Split(' ')[1]);

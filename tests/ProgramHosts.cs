@@ -81,6 +81,24 @@ namespace Tests
 			return Ui(() => ((Control)Field(control)).Text);
 		}
 
+		public void Shutdown()
+		{
+			try
+			{
+				Ui(() =>
+				{
+					foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+						open.Dispose();
+					Application.ExitThread();
+					return 0;
+				});
+			}
+			catch (Exception)
+			{
+				// The window was closed by the test, and its thread has ended.
+			}
+		}
+
 		public void Close()
 		{
 			Ui(() => { form.Close(); return 0; });
