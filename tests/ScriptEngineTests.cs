@@ -119,6 +119,7 @@ namespace Tests
 			Assert.Equal(1, site.Count("xml"));
 			Assert.Equal("Finished", past.Finished().GetAttribute("Status"));
 			Assert.Equal(0, site.Count("echo"));
+			Assert.Equal("0", past.Stat.GetAttribute("Itr"));
 
 			EngineRun limited = new EngineRun(Script("Limited", "RunCount='10' StopAfterErrors='2'", "<Test ID='1' URL='missing'/>"));
 			Assert.Equal("2", limited.Finished().GetAttribute("HTTPErrors"));
@@ -128,6 +129,7 @@ namespace Tests
 			Wait.Until(() => site.Count("login") >= 3, "a few runs");
 			endless.Runner.Stop();
 			Assert.Equal("StoppedByUser", endless.Finished().GetAttribute("Status"));
+			Assert.InRange(int.Parse(endless.Stat.GetAttribute("Completed")), 3, 1000);
 			int count = site.Count("login");
 			Thread.Sleep(500);
 			Assert.InRange(site.Count("login"), count, count + 1);

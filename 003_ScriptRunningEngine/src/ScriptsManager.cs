@@ -215,6 +215,10 @@ namespace ScriptRunningEngine
 			statistic.ChangeScriptStatus(Statistic.ScriptStatus.Running);
 			for (int i = 0; i < runCount; i++)
 			{
+				if (statistic.ShouldBeStopped())
+				{
+					break;
+				}
 				if (delay != null)
 				{
 					delay.SleepBefore();
