@@ -105,6 +105,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TwoListenersShareTheirFile()
+		{
+			string path = Path.Combine(Wait.TempDir(), "runner.log");
+			FileLogListener first = new FileLogListener(path, LogLevel.ALL);
+			FileLogListener second = new FileLogListener(path, LogLevel.ALL);
+			first.Publish(new LogRecord(LogLevel.INFORMATION, "first one"));
+			second.Publish(new LogRecord(LogLevel.INFORMATION, "second one"));
+			first.Publish(new LogRecord(LogLevel.INFORMATION, "first two"));
+			string text = File.ReadAllText(Path.Combine(Path.GetDirectoryName(path), "runner_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+			Assert.Equal(new[] { "first one", "second one", "first two" }, text.Split('\n').Where(l => l.Length > 0).Select(l => l.Substring(l.IndexOf("LogLevelINFORMATION ") + 20).TrimEnd('\r')).ToArray());
+		}
+
+		[Fact]
 		public void FileRotatesWhenTheDayChangesAndKeepsMaxFilesCount()
 		{
 			string dir = Wait.TempDir();

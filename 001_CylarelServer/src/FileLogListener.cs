@@ -172,7 +172,8 @@ using System.IO;
 					              dateStr +
 					              Path.GetExtension(baseFileName);
 			logFileInfo = new FileInfo(logFileName);
-			writer = logFileInfo.AppendText();
+			// Shared, so that another listener on the same file (a script run again) appends too.
+			writer = new StreamWriter(logFileInfo.Open(FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
 		}
     
 		private void RotateLog()
@@ -196,6 +197,7 @@ using System.IO;
       if (CheckLevel(record))
       {
         RotateLog();
+        writer.BaseStream.Seek(0, SeekOrigin.End);
         writer.WriteLine(formatter.Format(record));
         writer.Flush();
       }
