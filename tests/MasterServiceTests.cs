@@ -12,14 +12,65 @@ namespace Tests
 	/// The service deployed into a folder of its own and started as its host starts it:
 	/// mono-service runs OnStart, and kill (SIGTERM) runs OnStop.
 	/// </summary>
+	/// <summary>
+	/// The service deployed into a folder of its own and started as its host starts it:
+	/// mono-service runs OnStart, and kill (SIGTERM) runs OnStop.
+	/// </summary>
+	public sealed class Service : IDisposable
+	{
+		public readonly string Dir = Wait.TempDir();
+		readonly int pid;
+
+		public Service(int port, int adminPort)
+		{
+			foreach (string file in Directory.GetFiles(FormHost.ProgramFolder("006_RALMEFENMasterService")))
+				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
+			FormHost.Config("006_RALMEFENMasterService", config =>
+			{
+				FormHost.Set(config, "resources/TCPServer", "Port", port.ToString());
+				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
+			}, Dir);
+
+			ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:service.lock RALMEFENMasterService.exe");
+			start.WorkingDirectory = Dir;
+			start.UseShellExecute = false;
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			Process.Start(start).WaitForExit();
+			string lockFile = Path.Combine(Dir, "service.lock");
+			Wait.Until(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, "the service's lock file");
+			pid = int.Parse(File.ReadAllText(lockFile).Trim());
+		}
+
+		public void Stop(string signal = "-TERM")
+		{
+			Process.Start(new ProcessStartInfo("kill", signal + " " + pid) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+		}
+
+		public bool Running { get { return Directory.Exists("/proc/" + pid); } }
+
+		public string Log(string name = "RALMEFENMaster")
+		{
+			string file = Path.Combine(Dir, "Log", name + "_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+			if (!File.Exists(file))
+				return "";
+			using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return reader.ReadToEnd();
+		}
+
+		public void Dispose()
+		{
+			Stop("-KILL");
+		}
+	}
+
 	public class MasterServiceTests : IDisposable
 	{
 		static int nextPort = 6400;
 		readonly int servicePort, adminPort;
-		readonly string dir, host = System.Net.Dns.GetHostName(), day = DateTime.Now.ToString("yyyyMMdd");
+		readonly string host = System.Net.Dns.GetHostName();
 		readonly Site site;
 		readonly Isolated<TcpPeer> admin = new Isolated<TcpPeer>();
-		readonly int pid;
+		readonly Service service;
 
 		public MasterServiceTests()
 		{
@@ -27,51 +78,18 @@ namespace Tests
 			adminPort = nextPort++;
 			site = new Site(nextPort++);
 			admin.Value.Start(adminPort);
-			dir = Wait.TempDir();
-			foreach (string file in Directory.GetFiles(FormHost.ProgramFolder("006_RALMEFENMasterService")))
-				File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-			FormHost.Config("006_RALMEFENMasterService", config =>
-			{
-				FormHost.Set(config, "resources/TCPServer", "Port", servicePort.ToString());
-				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
-			}, dir);
-
-			ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:service.lock RALMEFENMasterService.exe");
-			start.WorkingDirectory = dir;
-			start.UseShellExecute = false;
-			start.EnvironmentVariables["MONO_IOMAP"] = "all";
-			Process.Start(start).WaitForExit();
-			Wait.Until(() => File.Exists(Path.Combine(dir, "service.lock")) && File.ReadAllText(Path.Combine(dir, "service.lock")).Trim().Length > 0, "the service's lock file");
-			pid = int.Parse(File.ReadAllText(Path.Combine(dir, "service.lock")).Trim());
+			service = new Service(servicePort, adminPort);
 			Wait.Until(() => Received().Contains("<MasterActive Name=\"" + host + "\"/>"), "MasterActive");
 		}
 
 		public void Dispose()
 		{
-			Kill("-KILL");
+			service.Dispose();
 			admin.Dispose();
 			site.Dispose();
 		}
 
-		void Kill(string signal)
-		{
-			Process kill = Process.Start(new ProcessStartInfo("kill", signal + " " + pid) { UseShellExecute = false, RedirectStandardError = true });
-			kill.WaitForExit();
-		}
-
-		bool Running()
-		{
-			return Directory.Exists("/proc/" + pid);
-		}
-
-		string Log(string name = "RALMEFENMaster")
-		{
-			string file = Path.Combine(dir, "Log", name + "_" + day + ".log");
-			if (!File.Exists(file))
-				return "";
-			using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-				return reader.ReadToEnd();
-		}
+		string Log(string name = "RALMEFENMaster") { return service.Log(name); }
 
 		string[] Received() { return admin.Value.Messages(); }
 
@@ -117,8 +135,8 @@ namespace Tests
 			Wait.Until(() => Log().Contains(" registered"), "the registration in the log");
 			Send("<UnregisterAdmin Name=\"Admin1\"/>");
 			Wait.Until(() => Log().Contains(" unregistered"), "the unregistration in the log");
-			Kill("-TERM");
-			Wait.Until(() => !Running(), "the service's end");
+			service.Stop();
+			Wait.Until(() => !service.Running, "the service's end");
 			Assert.DoesNotContain("<UnRegisterMaster/>", Received());
 		}
 
@@ -164,9 +182,9 @@ namespace Tests
 		public void OnStopUnregistersFromTheAdminsAndStops()
 		{
 			Register();
-			Kill("-TERM");
+			service.Stop();
 			Wait.Until(() => Received().Contains("<UnRegisterMaster/>"), "UnRegisterMaster");
-			Wait.Until(() => !Running(), "the service's end");
+			Wait.Until(() => !service.Running, "the service's end");
 			Assert.Contains(" INFO Logger stopped", Log());
 		}
 	}

@@ -28,7 +28,12 @@ namespace Tests
 			Exception failure = null;
 			Thread ui = new Thread(() =>
 			{
-				try { form = create(); }
+				try
+				{
+					form = create();
+					if (!show)
+						CreateHandles(form);
+				}
 				catch (Exception e) { failure = e; }
 				ready.Set();
 				if (form != null && show)
@@ -44,8 +49,14 @@ namespace Tests
 				throw new InvalidOperationException(failure.ToString());
 			if (show)
 				Wait.Until(() => form.IsHandleCreated, "the window");
-			else
-				Ui(() => form.Handle);
+		}
+
+		/// <summary>A window that is not shown still gets its controls, so that they raise their events.</summary>
+		static void CreateHandles(Control control)
+		{
+			control.Handle.ToString();
+			foreach (Control child in control.Controls)
+				CreateHandles(child);
 		}
 
 		protected T Ui<T>(Func<T> action)

@@ -144,6 +144,12 @@ namespace RalveTec
 
 			// Initialize controls
 			tbbRunScript.Enabled = false;
+			// Mono builds a related binding such as "Script.ScriptRunner" only while its parent
+			// table has a row (it reads the parent's Current); once built, it follows the parent.
+			runnersList.Script.AddScriptRow(runnersList.Master.AddMasterRow("", "", ""), "", 0, 0, 0, 0, 0);
+			BindingContext[runnersList, "Master.MasterScript"].ResumeBinding();
+			BindingContext[runnersList, "Script.ScriptRunner"].ResumeBinding();
+			runnersList.Clear();
 			BindingContext[runnersList, "Master"].PositionChanged += new System.EventHandler(this.Master_PositionChanged);
 
 			// Initialize statistic
@@ -289,7 +295,9 @@ namespace RalveTec
 			this.sfdStatFile = new System.Windows.Forms.SaveFileDialog();
 			this.deDomain = new System.DirectoryServices.DirectoryEntry();
 			this.deComputer = new System.DirectoryServices.DirectoryEntry();
-			this.scMasterService = new System.ServiceProcess.ServiceController();
+			// The name goes through the constructor: Mono's ServiceName setter calls the service
+			// control manager, which it does not implement.
+			this.scMasterService = new System.ServiceProcess.ServiceController("RALMEFENMasterService");
 			this.tcMain.SuspendLayout();
 			this.tpMaster.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.axLockIt)).BeginInit();
@@ -1125,10 +1133,6 @@ namespace RalveTec
 			this.sfdStatFile.DefaultExt = "xml";
 			this.sfdStatFile.Title = "Save statistic";
 			// 
-			// scMasterService
-			// 
-			this.scMasterService.ServiceName = "RALMEFENMasterService";
-			// 
 			// RalveTecForm
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
@@ -1243,6 +1247,11 @@ namespace RalveTec
 			axLockIt.SetOrderButton(0);
 			axLockIt.GetTrialStatus();
 
+			ConnectToMasters();
+		}
+
+		private void ConnectToMasters()
+		{
 			// Connect to Masters
 			Hashtable	masters	= resources.getMap("Masters");
 			foreach (DictionaryEntry de in masters)
@@ -2354,7 +2363,7 @@ namespace RalveTec
 							Preprocessor(include);
 							// Add loaded document
 							foreach(XmlNode xn in include.DocumentElement.ChildNodes)
-								include_element.ParentNode.InsertAfter(script.ImportNode(xn, true), include_element);
+								include_element.ParentNode.InsertBefore(script.ImportNode(xn, true), include_element);
 						}
 						catch(Exception ex)
 						{

@@ -137,7 +137,6 @@ namespace RALMEFENMaster
 			// Mono builds a related binding such as "Script.ScriptRunner" only while its parent
 			// table has a row (it reads the parent's Current); once built, it follows the parent.
 			RunnersList.ScriptRow bindingPrimer = runnersList.Script.AddScriptRow(masterRow, "", 0, 0, 0, 0, 0);
-			this.BindingContext[runnersList, "Script.ScriptRunner"].SuspendBinding();
 			this.BindingContext[runnersList, "Script.ScriptRunner"].ResumeBinding();
 			runnersList.Script.RemoveScriptRow(bindingPrimer);
 
