@@ -279,6 +279,7 @@ namespace Tests
 
 			service.Stop();
 			Wait.Until(() => admin.Value.Masters().Contains(host + " Stopped"), "UnRegisterMaster");
+			Wait.Until(() => !service.Running, "the service's end");
 			StartMaster();
 		}
 

@@ -12,10 +12,6 @@ namespace Tests
 	/// The service deployed into a folder of its own and started as its host starts it:
 	/// mono-service runs OnStart, and kill (SIGTERM) runs OnStop.
 	/// </summary>
-	/// <summary>
-	/// The service deployed into a folder of its own and started as its host starts it:
-	/// mono-service runs OnStart, and kill (SIGTERM) runs OnStop.
-	/// </summary>
 	public sealed class Service : IDisposable
 	{
 		public readonly string Dir = Wait.TempDir();
