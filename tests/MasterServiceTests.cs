@@ -14,18 +14,16 @@ namespace Tests
 	/// </summary>
 	public sealed class Service : IDisposable
 	{
-		public readonly string Dir = Wait.TempDir();
+		public readonly string Dir;
 		readonly int pid;
 
 		public Service(int port, int adminPort)
 		{
-			foreach (string file in Directory.GetFiles(FormHost.ProgramFolder("006_RALMEFENMasterService")))
-				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
-			FormHost.Config("006_RALMEFENMasterService", config =>
+			Dir = FormHost.Deploy("006_RALMEFENMasterService", config =>
 			{
 				FormHost.Set(config, "resources/TCPServer", "Port", port.ToString());
 				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
-			}, Dir);
+			});
 
 			ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:service.lock RALMEFENMasterService.exe");
 			start.WorkingDirectory = Dir;
@@ -175,12 +173,17 @@ namespace Tests
 		}
 
 		[Fact]
-		public void OnStopUnregistersFromTheAdminsAndStops()
+		public void OnStopUnregistersFromTheAdminsAndStopsWhileAScriptRuns()
 		{
 			Register();
+			Send(Script("S", 1, 1000, "echo"));
+			Wait.Until(() => site.Count("echo") > 0, "the script's requests");
 			service.Stop();
 			Wait.Until(() => Received().Contains("<UnRegisterMaster/>"), "UnRegisterMaster");
-			Wait.Until(() => !service.Running, "the service's end");
+			Wait.Until(() => !service.Running, "the service's end", 5);
+			int requests = site.Count("echo");
+			Thread.Sleep(1000);
+			Assert.Equal(requests, site.Count("echo"));
 			Assert.Contains(" INFO Logger stopped", Log());
 		}
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -96,15 +97,15 @@ namespace Tests
 
 		string[] Received() { return admin.Value.Messages(); }
 
-		void Send(string message)
+		void Send(string message, int port = 0)
 		{
-			admin.Value.SendTo(masterPort, message);
+			admin.Value.SendTo(port == 0 ? masterPort : port, message);
 		}
 
-		void Register()
+		void Register(int port = 0)
 		{
-			Assert.True(admin.Value.Login(masterPort, "<Login/>"));
-			Send("<RegisterAdmin Name=\"Admin1\"/>");
+			Assert.True(admin.Value.Login(port == 0 ? masterPort : port, "<Login/>"));
+			Send("<RegisterAdmin Name=\"Admin1\"/>", port);
 			Wait.Until(() => Received().Contains("<RegisterMaster Name=\"" + host + "\"/>"), "RegisterMaster");
 		}
 
@@ -198,7 +199,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void RunnerWindowClosedAndMasterClosing()
+		public void RunnerWindowClosed()
 		{
 			Register();
 			Send(Script("Done", 1, 1, "<Test ID=\"1\" URL=\"xml\"/>"));
@@ -213,9 +214,43 @@ namespace Tests
 			master.Value.CloseRunner(running);
 			Wait.Until(() => master.Value.Runners().Any(r => r.StartsWith("Long " + running + " StoppedByUser ")), "the closed window's runner stopped");
 			Assert.Empty(master.Value.RunnerWindows());
+		}
 
-			master.Value.Close();
-			Wait.Until(() => Received().Contains("<UnRegisterMaster/>"), "UnRegisterMaster");
+		[Fact]
+		public void MasterWindowClosedWhileAScriptRunsEndsItsProcess()
+		{
+			int port = nextPort++;
+			string dir = FormHost.Deploy("005_RALMEFENMaster", config =>
+			{
+				FormHost.Set(config, "resources/TCPServer", "Port", port.ToString());
+				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
+			});
+			ProcessStartInfo start = new ProcessStartInfo("mono", "RALMEFENMaster.exe") { WorkingDirectory = dir, UseShellExecute = false };
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			string title = "Site Center Test Master";
+			IntPtr[] others = X11.Windows(title);
+			using (Process process = Process.Start(start))
+			{
+				try
+				{
+					Wait.Until(() => Received().Count(m => m == "<MasterActive Name=\"" + host + "\"/>") == 2, "the master process's MasterActive");
+					Register(port);
+					Send(Script("Long", 1, 1000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"300\" AfterType=\"Constant\"/></Test>"), port);
+					Wait.Until(() => site.Count("login") > 0, "the script's requests");
+
+					X11.Close(X11.Windows(title).Except(others).Single());
+					Wait.Until(() => Received().Contains("<UnRegisterMaster/>"), "UnRegisterMaster");
+					Assert.True(process.WaitForExit(5000), "the process's end");
+					int requests = site.Count("login");
+					Thread.Sleep(1000);
+					Assert.Equal(requests, site.Count("login"));
+				}
+				finally
+				{
+					if (!process.HasExited)
+						process.Kill();
+				}
+			}
 		}
 	}
 }

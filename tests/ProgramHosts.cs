@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -135,6 +137,72 @@ namespace Tests
 		public static void Set(XmlDocument config, string xpath, string attribute, string value)
 		{
 			((XmlElement)config.SelectSingleNode(xpath)).SetAttribute(attribute, value);
+		}
+
+		/// <summary>A program's build copied into a folder of its own, with its config.xml changed.</summary>
+		public static string Deploy(string program, Action<XmlDocument> change)
+		{
+			string dir = Wait.TempDir();
+			foreach (string file in Directory.GetFiles(ProgramFolder(program)))
+				File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+			return Config(program, change, dir);
+		}
+	}
+
+	/// <summary>Closes another process's top-level window as a window manager's close button does.</summary>
+	public static class X11
+	{
+		[StructLayout(LayoutKind.Sequential, Size = 192)]
+		struct ClientMessage
+		{
+			public int type;
+			public IntPtr serial;
+			public int sendEvent;
+			public IntPtr display, window, messageType;
+			public int format;
+			public IntPtr data0, data1, data2, data3, data4;
+		}
+
+		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+		[DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+		[DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+		[DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+		[DllImport("libX11.so.6")] static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+		[DllImport("libX11.so.6")] static extern int XFree(IntPtr data);
+		[DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref ClientMessage message);
+		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+
+		/// <summary>The top-level windows titled so.</summary>
+		public static IntPtr[] Windows(string title)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children, name;
+			int count;
+			List<IntPtr> found = new List<IntPtr>();
+			XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+			for (int i = 0; i < count; i++)
+			{
+				IntPtr window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+				if (XFetchName(display, window, out name) == 0 || name == IntPtr.Zero)
+					continue;
+				if (Marshal.PtrToStringAnsi(name) == title)
+					found.Add(window);
+				XFree(name);
+			}
+			if (children != IntPtr.Zero)
+				XFree(children);
+			XCloseDisplay(display);
+			return found.ToArray();
+		}
+
+		/// <summary>Sends the window WM_DELETE_WINDOW.</summary>
+		public static void Close(IntPtr window)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero);
+			ClientMessage message = new ClientMessage { type = 33, display = display, window = window, format = 32,
+				messageType = XInternAtom(display, "WM_PROTOCOLS", false), data0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+			XSendEvent(display, window, false, IntPtr.Zero, ref message);
+			XCloseDisplay(display);
 		}
 	}
 }

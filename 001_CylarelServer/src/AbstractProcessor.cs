@@ -62,6 +62,7 @@ using System.Threading;
       runThread = true;
       thread = new Thread(new ThreadStart(Run));
       thread.Name = name;
+      thread.IsBackground = true;
       thread.Start();
     }
     public virtual void Stop()

@@ -121,6 +121,7 @@ namespace ScriptRunningEngine
 			// GetStatistic.
 			AbstractScriptElement runner = ScriptElement.GetScriptElement(script, script.GetAttribute("BaseURL"), container, timeout, variables, statistic);
 			System.Threading.Thread thread = new System.Threading.Thread(new System.Threading.ThreadStart(runner.Execute));
+			thread.IsBackground = true;
 			thread.Start();
 		}
 
