@@ -42,6 +42,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void StopPublishesTheRecordsWrittenBeforeIt()
+		{
+			string dir = Wait.TempDir();
+			Logger logger = new Logger();
+			logger.AddListener(new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.TRACE));
+			logger.Start();
+			for (int i = 0; i < 20; i++)
+				logger.Write(LogLevel.INFORMATION, "Record " + i);
+			logger.Stop();
+			logger.Write(LogLevel.INFORMATION, "After");
+
+			string[] lines = File.ReadAllLines(Path.Combine(dir, "app_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+			Assert.Equal(Enumerable.Range(0, 20).Select(i => "Record " + i), lines.Select(l => l.Substring(l.IndexOf("Record "))));
+		}
+
+		[Fact]
 		public void FormatterWithoutResourceFallsBackToTheKeys()
 		{
 			DefaultLogFormatter plain = new DefaultLogFormatter();

@@ -35,7 +35,24 @@ using System.Collections;
 
     ~Logger()
     {
-      Stop();
+      // A started logger is finalized only when its process or domain ends, when its
+      // processor no longer runs: what is still queued is not waited for.
+      base.Stop();
+    }
+
+    // Every record written before Stop is published first: an empty message, which the one
+    // processor skips, goes last into the queue, and the processor stops once it has taken it.
+    public override void Stop()
+    {
+      if (!isStopped)
+      {
+        Enqueue(null);
+        while (GetStat().DocumentElement.GetAttribute("QueueDepth") != "0")
+        {
+          System.Threading.Thread.Sleep(10);
+        }
+      }
+      base.Stop();
     }
 
     // Common logger section
