@@ -21,6 +21,17 @@ namespace Tests
 			return Ui(() => Rows(((Administrators)Field("administrators")).Administrator, "IPAddress"));
 		}
 
+		/// <summary>The rows that the Administrators grid shows once its tab is opened.</summary>
+		public string[] AdminsShown()
+		{
+			return Ui(() =>
+			{
+				((TabControl)Field("tcMain")).SelectedTab = (TabPage)Field("tpAdmins");
+				DataGrid grid = (DataGrid)Field("dgAdmins");
+				return Enumerable.Range(0, grid.VisibleRowCount).Select(r => grid[r, 0].ToString()).ToArray();
+			});
+		}
+
 		public string[] Scripts()
 		{
 			return Ui(() => Rows(((RunnersList)Field("runnersList")).Script, "Name", "Runners", "HTTPErrors"));
@@ -127,9 +138,15 @@ namespace Tests
 		public void AdministratorsRegisterAndUnregister()
 		{
 			Register();
-			Wait.Until(() => master.Value.Admins().Contains("Admin1"), "the Administrators grid");
+			Wait.Until(() => master.Value.Admins().Contains("Admin1"), "the Administrators table");
+			Assert.Equal(new[] { "Admin1" }, master.Value.AdminsShown());
 			Send("<UnregisterAdmin Name=\"Admin1\"/>");
 			Wait.Until(() => master.Value.Admins().Length == 0, "the admin gone");
+			Assert.Empty(master.Value.AdminsShown());
+			// Registered again while the tab is open.
+			Send("<RegisterAdmin Name=\"Admin2\"/>");
+			Wait.Until(() => master.Value.Admins().Contains("Admin2"), "the second admin");
+			Assert.Equal(new[] { "Admin2" }, master.Value.AdminsShown());
 		}
 
 		[Fact]

@@ -870,6 +870,10 @@ namespace RALMEFENMaster
 					// register administrator
 
 					administrators.Administrator.AddAdministratorRow(update.element.GetAttribute("Name"));
+					// Mono's DataGrid doesn't draw a row added to its empty list, whether its tab page
+					// is shown or not; bound again, it does.
+					this.dgAdmins.SetDataBinding(null, "");
+					this.dgAdmins.SetDataBinding(administrators, "Administrator");
 
 					break;
 				case "UnregisterAdmin":
