@@ -171,7 +171,6 @@ namespace Tests
 		[DllImport("libX11.so.6")] static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
 		[DllImport("libX11.so.6")] static extern int XFree(IntPtr data);
 		[DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref ClientMessage message);
-		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
 
 		/// <summary>The top-level windows titled so.</summary>
 		public static IntPtr[] Windows(string title)
