@@ -181,15 +181,17 @@ namespace Tests
 				"<Validator Type='Text-NotExist' Value='Moon' SetTo='v6'/>" +
 				"</Validators></Test>" +
 				"<Test ID='2' URL='missing'><Validators><Validator Type='Text-Exist' Value='x' SetTo='v7'/></Validators></Test>" +
-				"<Test ID='3' URL='echo?{v1},{v2},{v3},{v4},{v5},{v6},{v7}'/>"));
+				"<Test ID='4' URL='xml'><Validators><Validator Type='External' Value='No.Such.Validator' SetTo='v8'/></Validators></Test>" +
+				"<Test ID='3' URL='echo?{v1},{v2},{v3},{v4},{v5},{v6},{v7},{v8}'/>"));
 			XmlElement stat = run.Finished();
 
-			Assert.Equal("true,false,false,true,false,true,false", site.Queries("echo").Single());
+			Assert.Equal("true,false,false,true,false,true,false,false", site.Queries("echo").Single());
 			Assert.Equal("3", stat.GetAttribute("NotValid"));
 			Assert.Equal("3", run.Node("Test[@ID='1']").GetAttribute("NotValid"));
 			Assert.Equal(new[] { "wrong name", "status is ok", "World found" }, run.Errors().Take(3).ToArray());
 			Assert.Contains("There is not response here.", run.Errors());
-			Assert.Equal("1", stat.GetAttribute("ScriptExecutionErrors"));
+			Assert.Contains("Validator No.Such.Validator doesn't exist.", run.Errors());
+			Assert.Equal("2", stat.GetAttribute("ScriptExecutionErrors"));
 		}
 
 		[Fact]
@@ -204,28 +206,29 @@ namespace Tests
 				"<Variable Name='long' Expression='response.Length &gt; 10'/>" +
 				"<Variable Name='none' XPath='/root/nothing'/>" +
 				"</Set></Test>" +
-				"<Set><Variable Name='double' Expression='{count} * 2'/></Set>" +
-				"<Test ID='2' URL='echo?{name},{count},{tag},{long},{none},{double},{unknown}'/>"));
+				"<Set><Variable Name='double' Expression='{count} * 2'/><Variable Name='nothing' Expression='{unknown}'/></Set>" +
+				"<Test ID='2' URL='echo?{name},{count},{tag},{long},{none},{double},{unknown},{nothing}'/>"));
 			run.Finished();
-			Assert.Equal("World,5,p-tag,True,null,10,null", site.Queries("echo").Single());
+			Assert.Equal("World,5,p-tag,True,null,10,null,null", site.Queries("echo").Single());
 		}
 
 		[Fact]
 		public void BlocksBranchesAndLoopsRunTheirSteps()
 		{
 			EngineRun run = new EngineRun(Script("Flow", "",
-				"<Set><Variable Name='i' Value='0'/><Variable Name='mode' Value='b'/></Set>" +
+				"<Set><Variable Name='i' Value='0'/><Variable Name='mode' Value='b'/><Variable Name='who' Value=\"O'Brien\"/></Set>" +
 				"<Collection Name='Group'><Test ID='1' URL='echo?collection'/><Delay Before='10' BeforeType='Constant'/></Collection>" +
 				"<If Expression='1 &lt; 2'><Then><Test ID='2' URL='echo?then'/></Then><Else><Test ID='3' URL='echo?else'/></Else></If>" +
 				"<If Expression='\"{mode}\" == \"a\"'><Then><Test ID='4' URL='echo?then'/></Then><Else><Test ID='5' URL='echo?else'/></Else></If>" +
 				"<Switch Expression='\"{mode}\"'><Case Value='a'><Test ID='6' URL='echo?case-a'/></Case><Case Value='b'><Test ID='7' URL='echo?case-b'/></Case><Otherwise><Test ID='8' URL='echo?otherwise'/></Otherwise></Switch>" +
 				"<Switch Expression='\"z\"'><Case Value='a'><Test ID='9' URL='echo?case-a'/></Case><Otherwise><Test ID='10' URL='echo?otherwise'/></Otherwise></Switch>" +
+				"<Switch Expression='\"{who}\"'><Case Value=\"O'Brien\"><Test ID='14' URL='echo?case-quote'/></Case></Switch>" +
 				"<For From='0' To='7' Step='3'><Test ID='11' URL='echo?for'/></For>" +
 				"<While Expression='{i} &lt; 2'><Test ID='12' URL='echo?while'/><Set><Variable Name='i' Expression='{i} + 1'/></Set></While>" +
 				"<If Expression='not a boolean'><Then><Test ID='13' URL='echo?never'/></Then></If>"));
 			XmlElement stat = run.Finished();
 
-			Assert.Equal(new[] { "collection", "then", "else", "case-b", "otherwise", "for", "for", "for", "while", "while" }, site.Queries("echo"));
+			Assert.Equal(new[] { "collection", "then", "else", "case-b", "otherwise", "case-quote", "for", "for", "for", "while", "while" }, site.Queries("echo"));
 			Assert.Equal("1", run.Node("Collection[@Name='Group']").GetAttribute("Itr"));
 			Assert.Equal("2", stat.GetAttribute("ScriptExecutionErrors"));
 		}
@@ -238,16 +241,17 @@ namespace Tests
 				"<Parameters><Parameter Name='path' Value='default'/></Parameters>" +
 				"<Variable Name='local' Value='L'/>" +
 				"<Test ID='1' URL='echo?{path}-{local}'/>" +
+				"<Set><Variable Name='path' Value='{path}!'/></Set>" +
 				"<Return Expression='\"{path}\".ToUpper()'/>" +
 				"<Test ID='2' URL='echo?after-return'/>" +
 				"</Function>" +
 				"<Call Name='Fetch' SetTo='result'><Parameters><Parameter Name='path' Value='given'/></Parameters></Call>" +
 				"<Call Name='Fetch' SetTo='second'/>" +
 				"<Call Name='Nowhere'/>" +
-				"<Test ID='3' URL='echo?{result}-{second}-{local}'/>"));
+				"<Test ID='3' URL='echo?{result}-{second}-{local}-{path}'/>"));
 			XmlElement stat = run.Finished();
 
-			Assert.Equal(new[] { "given-L", "default-L", "GIVEN-DEFAULT-null" }, site.Queries("echo"));
+			Assert.Equal(new[] { "given-L", "default-L", "GIVEN!-DEFAULT!-null-null" }, site.Queries("echo"));
 			Assert.Equal("2", run.Node("Function[@Name='Fetch']").GetAttribute("Itr"));
 			Assert.Equal("2", run.Node("Function[@Name='Fetch']/Test[@ID='1']").GetAttribute("Itr"));
 			Assert.Contains("Function Nowhere doesn't exists in the script.", run.Errors());

@@ -5,6 +5,7 @@ using System.Text;
 using System.Collections;
 using System.Xml;
 using System.Windows.Forms;
+using System.Runtime.CompilerServices;
 
 using Cylarel.Utilities;
 using Cylarel.Server;
@@ -499,6 +500,7 @@ namespace ScriptRunningEngine
 			return (result);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void UpdateStatistic(XmlElement statElement, DateTime start, DateTime stop)
 		{
 			TimeSpan span = stop - start;
@@ -591,6 +593,7 @@ namespace ScriptRunningEngine
 			Error(statElement, message, "ScriptExecutionErrors");
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Error(XmlElement statElement, string message, string attribute)
 		{
 			if (statElement == null)
@@ -603,6 +606,7 @@ namespace ScriptRunningEngine
 			logger.Write(LogLevel.ERROR, message);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Error(XmlElement statElement, WebException exception)
 		{
 			XmlElement updateElement = GetStatisticElement(statElement);
@@ -620,6 +624,7 @@ namespace ScriptRunningEngine
 			logger.Write(LogLevel.ERROR, exception.Message);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Error(XmlElement statElement, ProtocolViolationException exception)
 		{
 			AddErrorElement(statElement, "HTTPErrors", exception.Message);
@@ -628,6 +633,7 @@ namespace ScriptRunningEngine
 			logger.Write(LogLevel.ERROR, exception.Message);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Error(XmlElement statElement, XmlException exception)
 		{
 			AddErrorElement(statElement, "ScriptExecutionErrors", exception.Message);
@@ -637,6 +643,7 @@ namespace ScriptRunningEngine
 			IncreaseErrorCount(updateElement, "ScriptExecutionErrors");
 			logger.Write(LogLevel.ERROR, exception.Message);
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Error(XmlElement statElement, FormatException exception)
 		{
 			AddErrorElement(statElement, "ScriptExecutionErrors", exception.Message);
@@ -645,6 +652,7 @@ namespace ScriptRunningEngine
 			logger.Write(LogLevel.ERROR, exception.Message);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public bool ShouldBeStopped()
 		{
 			// Once stopped, the result sticks and the stop time and error limit are no longer
@@ -691,6 +699,7 @@ namespace ScriptRunningEngine
 			return (isStopped);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void ChangeScriptStatus(ScriptStatus newStatus)
 		{
 			// The logger is stopped on any request to finish, even when the status itself is not
@@ -759,9 +768,15 @@ namespace ScriptRunningEngine
 				{
 					string result = Variables.Eval(variables.GetValues(scriptElement.GetAttribute("Expression"),
 						function, functionLevel), statistic);
-					// The evaluated value is placed straight into the XPath in single quotes; only
-					// the first Case with an equal Value runs, and Otherwise runs when none match.
-					XmlElement element = (XmlElement) scriptElement.SelectSingleNode("Case[@Value='" + result + "']");
+					// Only the first Case with an equal Value runs, and Otherwise runs when none match.
+					XmlElement element = null;
+					foreach (XmlElement caseElement in scriptElement.SelectNodes("Case"))
+					{
+						if (element == null && caseElement.GetAttribute("Value") == result)
+						{
+							element = caseElement;
+						}
+					}
 					if (element != null)
 					{
 						RunBlock(element);

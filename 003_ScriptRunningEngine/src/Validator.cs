@@ -167,11 +167,18 @@ namespace ScriptRunningEngine
 						{
 							IValidateResponse validator=(IValidateResponse)Activator.CreateInstance(validatorType);
 							valid=validator.IsValid(stringToValidate);
-							if(!valid && validatorEl.HasAttribute("ErrorMessage"))
+							if(!valid)
 							{
 								result=false;
-								statistic.Error((XmlElement)rules.ParentNode, validatorEl.GetAttribute("ErrorMessage"), "NotValid");
+								if(validatorEl.HasAttribute("ErrorMessage"))
+									statistic.Error((XmlElement)rules.ParentNode, validatorEl.GetAttribute("ErrorMessage"), "NotValid");
 							}
+						}
+						else
+						{
+							result=false;
+							valid=false;
+							statistic.Error((XmlElement)rules.ParentNode, "Validator "+validatorEl.GetAttribute("Value")+" doesn't exist.");
 						}
 						break;
 				}

@@ -223,6 +223,10 @@ namespace ScriptRunningEngine
 				{
 					this.storage[name+"_"+function+"_"+functionLevel]=value;
 				}
+				else if(this.storage.ContainsKey(name+"_"+function+"_"+functionLevel+"_param"))
+				{
+					this.storage[name+"_"+function+"_"+functionLevel+"_param"]=value;
+				}
 				else
 				{
 					this.storage[name+"__"+(0).ToString()]=value;
@@ -424,7 +428,7 @@ namespace ScriptRunningEngine
 				stat.Error(null, "Error in the expression evaluation. Expression='"+expression+"'");
 			}
 
-			return result.ToString();
+			return result==null ? "null" : result.ToString();
 		}
 	}
 }
