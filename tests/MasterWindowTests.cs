@@ -53,6 +53,24 @@ namespace Tests
 			Ui(() => { ((Form)((Hashtable)Field("runners"))[id.ToString()]).Close(); return 0; });
 		}
 
+		/// <summary>Starts a script's runners and closes their windows before their first updates are shown.</summary>
+		public void StartAndCloseRunners(string script)
+		{
+			Ui(() =>
+			{
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(script);
+				// The update processor waits for this lock before it hands an update to the window.
+				lock (UpdateStatisticProcessor.statisiticUpdates)
+				{
+					((RALMEFENMasterForm)form).StartScriptRunner(doc.DocumentElement);
+					foreach (Form runner in ((Hashtable)Field("runners")).Values.Cast<Form>().ToArray())
+						runner.Close();
+				}
+				return 0;
+			});
+		}
+
 		public string[] ConfigurationTab()
 		{
 			return Ui(() =>
@@ -231,6 +249,10 @@ namespace Tests
 			master.Value.CloseRunner(running);
 			Wait.Until(() => master.Value.Runners().Any(r => r.StartsWith("Long " + running + " StoppedByUser ")), "the closed window's runner stopped");
 			Assert.Empty(master.Value.RunnerWindows());
+
+			master.Value.StartAndCloseRunners(Script("Quick", 1, 100000, "<Test ID=\"1\" URL=\"login\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test>"));
+			Assert.Empty(master.Value.RunnerWindows());
+			Wait.Until(() => master.Value.Runners().Any(r => r.StartsWith("Quick ") && r.Contains(" StoppedByUser ")), "the runner closed at once stopped");
 		}
 
 		[Fact]

@@ -28,6 +28,7 @@ namespace RalveTec
 					try
 					{
 						XmlDocument doc = new XmlDocument();
+						doc.XmlResolver = null;
 						doc.LoadXml(myMessage.message);
 
 						switch (doc.DocumentElement.LocalName)

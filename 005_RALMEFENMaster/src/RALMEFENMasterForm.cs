@@ -100,10 +100,9 @@ namespace RALMEFENMaster
 			DefaultLogFormatter logFormatter = new DefaultLogFormatter("RALMEFENMaster.RALMEFENMaster", System.Reflection.Assembly.GetExecutingAssembly());
 
 			// check if exists output directory, and create it if not
-			// by default current directory
-			if (!System.IO.Directory.Exists("Log"))
+			if (!System.IO.Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\Log"))
 			{
-				System.IO.Directory.CreateDirectory("Log");
+				System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\Log");
 			}
 
 			string logPath = System.Windows.Forms.Application.StartupPath + "\\Log\\RALMEFENMaster.log";
@@ -935,11 +934,14 @@ namespace RALMEFENMaster
 			//
 			// update scriptRunner
 			//
+			// The rows are missing while the runner's first updates are still queued.
 			RunnersList.ScriptRow script = runnersList.Script.FindByName(scriptName);
-			script.Runners -= 1;
+			if (script != null)
+				script.Runners -= 1;
 			
 			RunnersList.RunnerRow runner = runnersList.Runner.FindByScriptID(scriptName, threadId);
-			runner.Status = "Closed";
+			if (runner != null)
+				runner.Status = "Closed";
 		}
 
 		/// <summary>

@@ -28,6 +28,7 @@ namespace RALMEFENMaster {
 			if (sre.message != null && sre.message.Length > 0) {
 				try{
 					System.Xml.XmlDocument xmlDoc = new XmlDocument();
+					xmlDoc.XmlResolver = null;
 					xmlDoc.LoadXml(sre.message);
 					switch(xmlDoc.DocumentElement.LocalName) {
 						case "RegisterAdmin":
