@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -62,8 +63,9 @@ namespace Tests
 		{
 			DefaultLogFormatter plain = new DefaultLogFormatter();
 			Assert.EndsWith(" LogLevelWARNING Greeting", plain.Format(new LogRecord(LogLevel.WARNING, "Greeting")));
-			Assert.EndsWith(" LogLevelERROR Exception: System.InvalidOperationException boom",
-				plain.Format(new LogRecord(LogLevel.ERROR, new InvalidOperationException("boom"))));
+			string failure = plain.Format(new LogRecord(LogLevel.ERROR, new InvalidOperationException("boom")));
+			Assert.EndsWith(" LogLevelERROR Exception: System.InvalidOperationException boom", failure);
+			Assert.StartsWith(plain.Format(new LogRecord(LogLevel.ERROR, "now")).Substring(0, 10), failure);
 			Assert.EndsWith(" Failure: System.InvalidOperationException boom",
 				WithResource().Format(new LogRecord(LogLevel.ERROR, new InvalidOperationException("boom"))));
 			Assert.EndsWith(" LogLevelTRACE Unknown 7", WithResource().Format(new LogRecord(LogLevel.TRACE, "Unknown {0}", new object[] { 7 })));
@@ -137,9 +139,12 @@ namespace Tests
 		public void FileRotatesWhenTheDayChangesAndKeepsMaxFilesCount()
 		{
 			string dir = Wait.TempDir();
-			string old = Path.Combine(dir, "old.log");
+			string old = Path.Combine(dir, "app_" + DateTime.Now.AddDays(-3).ToString("yyyyMMdd") + ".log");
 			File.WriteAllText(old, "old");
 			File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
+			string other = Path.Combine(dir, "other.txt");
+			File.WriteAllText(other, "not a log");
+			File.SetLastWriteTime(other, DateTime.Now.AddDays(-4));
 			FileLogListener listener = new FileLogListener(Path.Combine(dir, "app.log"), LogLevel.ALL, (uint)2);
 			listener.Publish(new LogRecord(LogLevel.INFORMATION, "first day"));
 			string current = Path.Combine(dir, "app_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
@@ -149,7 +154,18 @@ namespace Tests
 			listener.Publish(new LogRecord(LogLevel.INFORMATION, "next day"));
 
 			Assert.False(File.Exists(old));
+			Assert.True(File.Exists(other));
 			Assert.Contains("next day", File.ReadAllText(current));
+		}
+
+		[Fact]
+		public void FileNameWithoutFolderIsWrittenInTheCurrentFolder()
+		{
+			string name = "plain" + Guid.NewGuid().ToString("N");
+			new FileLogListener(name + ".log", LogLevel.ALL).Publish(new LogRecord(LogLevel.INFORMATION, "here"));
+			string file = name + "_" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+			Assert.Contains("here", File.ReadAllText(file));
+			File.Delete(file);
 		}
 	}
 
@@ -226,6 +242,15 @@ namespace Tests
 		public void SendToAll(string message) { server.SendToAll(message); }
 		public void Logout(int port) { server.StopClient("localhost", port, "<Logout/>"); }
 		public string[] Messages() { return RecordingProcessor.Messages.ToArray().Cast<string>().ToArray(); }
+		public int ListenerPort() { return server.GetListener().EndPoint.Port; }
+
+		/// <summary>Stops the server, once: its listeners end before its domain goes.</summary>
+		public void Stop()
+		{
+			if (server != null)
+				server.Stop();
+			server = null;
+		}
 	}
 
 	public class TCPServerTests
@@ -251,6 +276,19 @@ namespace Tests
 				Assert.Equal(new[] { "<Ping/>", "<Pong/>", "<All/>" }, server.Messages());
 
 				Assert.False(server.Login(6101, "<Intruder/>"));
+			}
+		}
+
+		[Fact]
+		public void StopClosesTheServersPorts()
+		{
+			using (Isolated<TcpPeer> peer = new Isolated<TcpPeer>())
+			{
+				peer.Value.Start(6102);
+				int listenerPort = peer.Value.ListenerPort();
+				peer.Value.Stop();
+				foreach (int port in new[] { 6102, listenerPort })
+					Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
 			}
 		}
 	}

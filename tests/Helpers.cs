@@ -24,13 +24,17 @@ namespace Tests
 
 		/// <summary>
 		/// Windows are disposed before their domain goes: Mono would otherwise finalize their X11
-		/// resources after the display is gone, which kills the process.
+		/// resources after the display is gone, which kills the process. A peer's server is stopped
+		/// too: Mono's unload could abort the process while its listeners still wait on their sockets.
 		/// </summary>
 		public void Dispose()
 		{
 			FormHost host = Value as FormHost;
 			if (host != null)
 				host.Shutdown();
+			TcpPeer peer = Value as TcpPeer;
+			if (peer != null)
+				peer.Stop();
 			try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
 		}
 	}

@@ -77,7 +77,7 @@ using System.Resources;
     {
       string str=null;
 
-      if (resources != null)
+      if (resources != null && resources.GetString("Exception", cultureInfo) != null)
       {
         str = resources.GetString("Exception", cultureInfo)+": "+record.Exception.GetType().FullName+" "+record.Exception.Message;
       }

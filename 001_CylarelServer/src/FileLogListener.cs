@@ -15,7 +15,7 @@ using System.IO;
 
     public FileLogListener(string baseFileName)
     {
-      logFilePath = Path.GetDirectoryName(baseFileName);
+      logFilePath = Path.GetDirectoryName(Path.GetFullPath(baseFileName));
       this.baseFileName = Path.GetFileName(baseFileName);
     }
     public FileLogListener(string baseFileName, uint maxFilesCount): this(baseFileName)
@@ -104,11 +104,13 @@ using System.IO;
 				writer.Close();
 			}
 			dirInfo = new DirectoryInfo(logFilePath);
-			if (maxFilesCount > 0 && dirInfo.GetFiles().Length >= maxFilesCount)
+			// Only this log's own files count and go, not the other files in its folder.
+			string pattern = Path.GetFileNameWithoutExtension(baseFileName) + "_*" + Path.GetExtension(baseFileName);
+			if (maxFilesCount > 0 && dirInfo.GetFiles(pattern).Length >= maxFilesCount)
 			{
 				FileInfo oldestFileInfo = null;
 
-				foreach (FileInfo fileInfo in dirInfo.GetFiles())
+				foreach (FileInfo fileInfo in dirInfo.GetFiles(pattern))
 				{
 					try
 					{

@@ -26,6 +26,7 @@ using System;
     public LogRecord(LogLevel level, Exception exception): this(level)
     {
       this.exception = exception;
+      date = DateTime.Now;
     }
 
     public LogLevel Level

@@ -300,6 +300,7 @@ namespace Cylarel.Server
       {
         isStopped = true;
         sendQueue.Stop();
+        ChannelServices.UnregisterChannel(channel);
         Logger.CommonWrite(LogLevel.TRACE, "TCPServer.ListenerStopped", name);
       }
 
@@ -537,6 +538,7 @@ namespace Cylarel.Server
         thr = (ClientListenerThread)dict.Value;
         thr.Stop();
       }
+      ChannelServices.UnregisterChannel(baseChannel);
 
       Logger.CommonWrite(LogLevel.INFORMATION, "TCPServer.Stop");
     }
@@ -563,7 +565,11 @@ namespace Cylarel.Server
         if (minClients >= maxUserCount)
         {
           listenerCount++;
-          sel = new ClientListenerThread(this, "ClientListenerThread_" + clientThreads.Count.ToString());
+          // A listener other than the last may have been removed, so the count can name one still there.
+          int index = clientThreads.Count;
+          while (clientThreads.Contains("ClientListenerThread_" + index.ToString()))
+            index++;
+          sel = new ClientListenerThread(this, "ClientListenerThread_" + index.ToString());
           // clé = Nom
           clientThreads[sel.Name] = sel;
           sel.Start();
