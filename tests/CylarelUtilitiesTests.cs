@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using Cylarel.Utilities;
@@ -70,6 +71,16 @@ namespace Tests
 			loader.setProperty("query.select", "SELECT 1");
 			loader.Save();
 			Assert.Equal("SELECT 1", XMLResourcesLoader.getLoader(loader.URI.LocalPath).getProperty("query.select"));
+
+			// A file name with a percent sign is saved and looked up again under its own name.
+			string percent = Write(Wait.TempDir(), "50%off.xml", VersionOne);
+			Assert.True(Task.Run(() =>
+			{
+				XMLResourcesLoader.getLoader(percent).Save();
+				XMLResourcesLoader.getLoader(percent);
+			}).Wait(5000), "Save and getLoader");
+
+			Assert.Throws<XmlException>(() => XMLResourcesLoader.getLoader(Write(Wait.TempDir(), "broken.xml", "<resources><object id='a'>")));
 		}
 
 		[Fact]

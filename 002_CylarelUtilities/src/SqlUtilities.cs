@@ -676,9 +676,9 @@ namespace Cylarel.Utilities
 				{
 					destination.ExecuteNonQuery();
 				}
-				catch (Exception exc)
+				catch (Exception)
 				{
-					string error = exc.Message;
+					throw;
 				}
 			}
 			reader.Close();
@@ -731,17 +731,17 @@ namespace Cylarel.Utilities
 					{
 						destination.ExecuteNonQuery();
 					}
-					catch (Exception exc)
+					catch (Exception)
 					{
-						string error = exc.Message;
+						throw;
 					}
 				}
 				reader.Close();
 				destination.Connection.Close();
 			}
-			catch (Exception exc)
+			catch (Exception)
 			{
-				string error = exc.Message;
+				throw;
 			}
 		}
 
@@ -800,6 +800,7 @@ namespace Cylarel.Utilities
 				}
 				catch(Exception)
 				{
+					throw;
 				}
 				// Advances one step every Step rows. DoEvents lets the form repaint while this
 				// loop holds the UI thread.
@@ -860,6 +861,7 @@ namespace Cylarel.Utilities
 				}
 				catch
 				{
+					throw;
 				}
 			}
 			reader.Close();

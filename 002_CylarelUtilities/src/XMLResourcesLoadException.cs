@@ -13,7 +13,7 @@ namespace Cylarel.Utilities
 		/// These are format arguments for the localized message whose resource key is held in
 		/// Message.
 		/// </summary>
-		private Object[] parameters = null;
+		private Object[] parameters = new Object[0];
 
 		public XMLResourcesLoadException(string msg, Exception cause) : base(msg, cause) {}
 		public XMLResourcesLoadException(string msg, Object[] parameters): base(msg) 

@@ -53,8 +53,7 @@ namespace Cylarel.Utilities
 
 			try 
 			{
-				// An XmlException is caught below and swallowed, so a malformed file still yields
-				// a loader whose objects table may be null.
+				// A malformed file throws its XmlException to the caller, and no loader is kept for it.
 				resources.Load(uri.ToString());
 
 				// A version attribute on the root element overrides the version passed by the
@@ -97,9 +96,9 @@ namespace Cylarel.Utilities
 						break;
 				}
 			}
-			catch (XmlException e)
+			catch (XmlException)
 			{
-				e.ToString();
+				throw;
 			}
 		}
 		
@@ -196,12 +195,9 @@ namespace Cylarel.Utilities
 				String fullChainPath = uri.AbsolutePath;
 				
 				// Le AbsolutePath peut contenir des caracteres encodes (notamment, %20, cas d'un espace) : les decoder.
-				int decodePos = - 1;
-				
-				// Each pass replaces one %XX escape with its character, so "My%20File.xml" becomes
-				// "My File.xml" before the file system is queried.
-				while ( (decodePos = fullChainPath.IndexOf("%")) >= 0 )
-					fullChainPath = fullChainPath.Substring(0, decodePos) + Uri.HexUnescape(fullChainPath, ref decodePos) + fullChainPath.Substring(decodePos);
+				// Each %XX escape is decoded once, so "My%20File.xml" becomes "My File.xml" and
+				// "50%25.xml" becomes "50%.xml" before the file system is queried.
+				fullChainPath = Uri.UnescapeDataString(fullChainPath);
 				
 				// Verifier que la date du fichier n'a pas change depuis le dernier chargement
 				DateTime lastWriteDate = File.GetLastWriteTime(fullChainPath);
@@ -323,14 +319,9 @@ namespace Cylarel.Utilities
 			String fullChainPath = uri.AbsolutePath;
 			
 			// Le AbsolutePath peut contenir des caracteres encodes (notamment, %20, cas d'un espace) : les decoder.
-			int decodePos;
-			
 			if ( uri.IsFile )
 			{
-				decodePos = - 1;
-				
-				while ( (decodePos = fullChainPath.IndexOf("%")) >= 0 )
-					fullChainPath = fullChainPath.Substring(0, decodePos) + Uri.HexUnescape(fullChainPath, ref decodePos) + fullChainPath.Substring(decodePos);
+				fullChainPath = Uri.UnescapeDataString(fullChainPath);
 			}
             
 			// Writes UTF-8 with one tab of indentation per level.
