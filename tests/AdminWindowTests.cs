@@ -1,10 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using RalveTec;
@@ -188,9 +191,39 @@ namespace Tests
 			});
 		}
 
+		/// <summary>Closes the window while the update thread, woken by an update, waits for it.</summary>
 		public void Closing()
 		{
-			Ui(() => Call("RalveTecForm_Closing", form, new CancelEventArgs()));
+			Ui(() =>
+			{
+				XmlDocument statistic = (XmlDocument)Field("statistic");
+				lock (statistic)
+					Monitor.Pulse(statistic);
+				Thread.Sleep(500);
+				return Call("RalveTecForm_Closing", form, new CancelEventArgs());
+			});
+		}
+
+		/// <summary>A new script of a master that the Masters tab doesn't show; gives that tab's tree after it.</summary>
+		public string[] UpdateOtherMaster()
+		{
+			return Ui(() =>
+			{
+				XmlDocument statistic = (XmlDocument)Field("statistic");
+				XmlElement script;
+				lock (statistic)
+				{
+					XmlElement other = (XmlElement)statistic.SelectSingleNode("//Masters").AppendChild(statistic.CreateElement("Master"));
+					other.SetAttribute("Name", "Other");
+					script = (XmlElement)other.AppendChild(statistic.CreateElement("Script"));
+					script.SetAttribute("Name", "S");
+				}
+				Queue updates = (Queue)Field("updates");
+				lock (updates)
+					updates.Enqueue(new RalveTecForm.UpdateElement(RalveTecForm.UpdateMode.SubTree, script));
+				Call("UpdateStatistic");
+				return Walk(((TreeView)Field("tvStatistic")).Nodes).Select(n => new string(' ', n.Level * 2) + n.Text).ToArray();
+			});
 		}
 	}
 
@@ -312,6 +345,7 @@ namespace Tests
 			Assert.Equal(host, masters[0]);
 			Assert.Contains(masters, n => n.StartsWith("    ScriptRunner ThreadId=\"1\" Status=\"Finished\" Run Count=1 Completed=1"));
 			Assert.Contains("ID: 2", admin.Value.Select("tvStatistic", "Test ID=\"2\"", "rtbDetails"));
+			Assert.Equal(masters, admin.Value.UpdateOtherMaster());
 
 			Assert.Contains(admin.Value.Tree("tpScripts", "tvScripts"), n => n.StartsWith("Script Name=\"Bad\""));
 			string[] errors = admin.Value.Tree("tpErrors", "tvErrors");
@@ -396,8 +430,19 @@ namespace Tests
 		{
 			Assert.StartsWith("About: Site Center Test Administrator", admin.Value.About());
 			StartMaster();
-			admin.Value.Closing();
+			Assert.True(Task.Run(() => admin.Value.Closing()).Wait(20000), "Closing while an update waits");
 			Wait.Until(() => service.Log().Contains(" unregistered"), "UnregisterAdmin at the master");
+		}
+
+		[Fact]
+		public void StartedFromAnotherFolderLogsBesideTheProgram()
+		{
+			string dir = FormHost.Deploy("004_RalveTec", config => FormHost.Set(config, "resources/TCPServer", "Port", (nextPort++).ToString()));
+			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(dir, "RalveTec.exe")) { WorkingDirectory = Wait.TempDir(), UseShellExecute = false };
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			using (Process process = Process.Start(start))
+				Assert.True(process.WaitForExit(20000), "the program's end at its licence check");
+			Assert.Contains(" INFO ", File.ReadAllText(Path.Combine(dir, "Log", "RalveTec_" + DateTime.Now.ToString("yyyyMMdd") + ".log")));
 		}
 	}
 }

@@ -131,8 +131,8 @@ namespace RalveTec
 			resources		= XMLResourcesLoader.getLoader("config.xml");
 			ArrayList	loggers		= new ArrayList();
 			ILogFormatter	adminFormatter	= new DefaultLogFormatter("RalveTec.RalveTec", System.Reflection.Assembly.GetExecutingAssembly());
-			if (!Directory.Exists("Log"))
-				Directory.CreateDirectory("Log");
+			if (!Directory.Exists(Application.StartupPath + @"\Log"))
+				Directory.CreateDirectory(Application.StartupPath + @"\Log");
 			string		adminLogFile	= Application.StartupPath + @"\Log\" + "RalveTec.log";
 			LogLevel	adminLogLevel	= LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", 4));
 			FileLogListener	adminLogListener= new FileLogListener(adminLogFile, adminLogLevel, adminFormatter);
@@ -1292,11 +1292,18 @@ namespace RalveTec
 
 			// The flag is cleared before the pulse so the update thread, once woken, leaves its
 			// loop. The lock is required because Monitor.Pulse throws unless the caller owns the
-			// monitor.
+			// monitor. The update thread holds it while its Invoke waits for this thread, so the
+			// calls waiting here run until the lock comes free.
 			runUpdateThread = false;
-			lock (statistic)
+			while (!System.Threading.Monitor.TryEnter(statistic, 100))
+				Application.DoEvents();
+			try
 			{
 				System.Threading.Monitor.Pulse(statistic);
+			}
+			finally
+			{
+				System.Threading.Monitor.Exit(statistic);
 			}
 			Logger.CommonWrite(LogLevel.INFORMATION, "LoggerStopped");
 			// The server is stopped only after this pause, which follows the unregister sends and
@@ -1545,10 +1552,11 @@ namespace RalveTec
 					XmlElement	parent		= (XmlElement)update.Update.ParentNode;
 					XmlElement	elementUpd	= update.Update;
 					TreeNode	tn		= null;
-					while(parent.NodeType != XmlNodeType.Document && (tn = GetTreeViewNode(parent, null)) == null)
+					// Above the root element, the document ends the climb.
+					while(parent != null && (tn = GetTreeViewNode(parent, null)) == null)
 					{
 						elementUpd	= parent;
-						parent		= (XmlElement)parent.ParentNode;
+						parent		= parent.ParentNode as XmlElement;
 					}
 					if (tn != null)
 					{
@@ -1596,10 +1604,10 @@ namespace RalveTec
 					{
 						XmlElement	elementUpd	= update.Update;
 						TreeNode	tn		= null;
-						while(realParent.NodeType != XmlNodeType.Document && (tn = GetTreeViewNode(realParent, null)) == null)
+						while(realParent != null && (tn = GetTreeViewNode(realParent, null)) == null)
 						{
 							elementUpd	= realParent;
-							realParent	= (XmlElement)realParent.ParentNode;
+							realParent	= realParent.ParentNode as XmlElement;
 						}
 						if (tn != null)
 						{
@@ -2097,8 +2105,9 @@ namespace RalveTec
 				if (dgServices.DataMember == "Domain.DomainComputer")
 				{
 					// Start/Stop Service: connect to computer stored in services
+					// The position counts the chosen domain's computers only.
 					int		compPos		= BindingContext[services, "Domain.DomainComputer"].Position;
-					StartStopMasterService(services.Computer[compPos], mode);
+					StartStopMasterService((Services.ComputerRow)services.Domain[position].GetChildRows("DomainComputer")[compPos], mode);
 				}
 				else
 					// Start/Stop Service: connect to all child computers stored in services
