@@ -145,10 +145,13 @@ namespace RALMEFENMasterService
 		protected override void OnStop()
 		{
 			TCPServer.Client c;
-			foreach (DictionaryEntry entry in admins)
+			lock (admins)
 			{
-				c = (TCPServer.Client)entry.Value;
-				c.Send("<UnRegisterMaster/>");
+				foreach (DictionaryEntry entry in admins)
+				{
+					c = (TCPServer.Client)entry.Value;
+					c.Send("<UnRegisterMaster/>");
+				}
 			}
 			Logger.CommonWrite(LogLevel.INFORMATION, "LoggerStopped");
 			System.Threading.Thread.Sleep(500);
