@@ -772,9 +772,10 @@ namespace ScriptRunningEngine
 					XmlElement element = null;
 					foreach (XmlElement caseElement in scriptElement.SelectNodes("Case"))
 					{
-						if (element == null && caseElement.GetAttribute("Value") == result)
+						if (caseElement.GetAttribute("Value") == result)
 						{
 							element = caseElement;
+							break;
 						}
 					}
 					if (element != null)
