@@ -48,7 +48,10 @@ namespace Cylarel.Utilities
 					// Table name or DB-connection error.
 					cb.Items.Clear();
 				}
-				dbConnection.Close();
+				finally
+				{
+					dbConnection.Close();
+				}
 			}
 		}
 		public void fillSchemasList(ComboBox cb, string catalog)
@@ -73,7 +76,10 @@ namespace Cylarel.Utilities
 					// Table name or DB-connection error.
 					cb.Items.Clear();
 				}
-				dbConnection.Close();
+				finally
+				{
+					dbConnection.Close();
+				}
 			}
 		}
 		public void fillTablesList(ComboBox cb, string catalog, string schema)
@@ -100,7 +106,10 @@ namespace Cylarel.Utilities
 					// Table name or DB-connection error.
 					cb.Items.Clear();
 				}
-				dbConnection.Close();
+				finally
+				{
+					dbConnection.Close();
+				}
 			}
 		}
 		public void fillColumnsDataGrid(DataGrid dg, string catalog, string schema, string table)
@@ -138,7 +147,10 @@ namespace Cylarel.Utilities
 				{
 					// Table name or DB-connection error.
 				}
-				dbConnection.Close();
+				finally
+				{
+					dbConnection.Close();
+				}
 			}
 		}
 	}

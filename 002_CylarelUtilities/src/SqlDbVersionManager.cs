@@ -87,7 +87,15 @@ namespace Cylarel.Utilities
 			{
 				createCommand.Connection.Open();
 			}
-			createCommand.Connection.ChangeDatabase(databaseName);
+			try
+			{
+				createCommand.Connection.ChangeDatabase(databaseName);
+			}
+			catch
+			{
+				createCommand.Connection.Close();
+				throw;
+			}
 			try
 			{
 				createCommand.ExecuteNonQuery();

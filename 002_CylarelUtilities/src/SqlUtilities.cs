@@ -534,69 +534,75 @@ namespace Cylarel.Utilities
 			Hashtable parameters = resources.getMap(copyBaseKey + ".dataBaseMap");
 			string baseCommandText = destination.CommandText;
 			SqlDataReader reader = source.ExecuteReader();
-			while (reader.Read())
+			try
 			{
-				// The text is rebuilt from the base on every row, because literal substitution and
-				// "?" markers replace the placeholders that the next row still needs.
-				string commandText = baseCommandText;
-				// Hashtable order is arbitrary, so the order of parameters comes from their
-				// positions in the text, not from the map.
-				SortedList markers = new SortedList();
-				IDictionaryEnumerator enumerator = parameters.GetEnumerator();
-				while (enumerator.MoveNext())
+				while (reader.Read())
 				{
-					string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
-					string paramValue;
-					OdbcType odbcType = getOdbcDbType(resources.getProperty(copyBaseKey + "." + enumerator.Key + ".sqlType"));
-					if (fieldType == "value")
+					// The text is rebuilt from the base on every row, because literal substitution and
+					// "?" markers replace the placeholders that the next row still needs.
+					string commandText = baseCommandText;
+					// Hashtable order is arbitrary, so the order of parameters comes from their
+					// positions in the text, not from the map.
+					SortedList markers = new SortedList();
+					IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+					while (enumerator.MoveNext())
 					{
-						if (odbcType == OdbcType.VarChar)
+						string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
+						string paramValue;
+						OdbcType odbcType = getOdbcDbType(resources.getProperty(copyBaseKey + "." + enumerator.Key + ".sqlType"));
+						if (fieldType == "value")
 						{
-							paramValue = "'" + ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 ) + "'";
+							if (odbcType == OdbcType.VarChar)
+							{
+								paramValue = "'" + ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 ) + "'";
+							}
+							else
+							{
+								paramValue = ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 );
+							}
+							if (commandText.IndexOf("@" + (string) (enumerator.Key) + ",") >= 0)
+							{
+								commandText = commandText.Replace("@" + (string) (enumerator.Key) + ",", paramValue + ",");
+							}
+							else if (commandText.IndexOf("@" + (string) (enumerator.Key) + ")") >= 0)
+							{
+								commandText = commandText.Replace("@" + (string) (enumerator.Key) + ")", paramValue + ")");
+							}
 						}
 						else
 						{
-							paramValue = ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 );
-						}
-						if (commandText.IndexOf("@" + (string) (enumerator.Key) + ",") >= 0)
-						{
-							commandText = commandText.Replace("@" + (string) (enumerator.Key) + ",", paramValue + ",");
-						}
-						else if (commandText.IndexOf("@" + (string) (enumerator.Key) + ")") >= 0)
-						{
-							commandText = commandText.Replace("@" + (string) (enumerator.Key) + ")", paramValue + ")");
+							string column = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
+							object columnValue;
+							if (odbcType == OdbcType.VarChar)
+							{
+								// For text columns, commas become dots, so decimal values written with
+								// a comma separator reach the destination with a dot.
+								columnValue = reader[column].ToString().Replace( ",", "." );
+							}
+							else
+							{
+								columnValue = reader[column];
+							}
+							commandText = bindOdbcValue(commandText, baseCommandText, (string) (enumerator.Key), odbcType, columnValue, markers);
 						}
 					}
-					else
+					// Cleared before every row so that parameters bound for the previous row do not
+					// pile up.
+					destination.Parameters.Clear();
+					foreach (OdbcParameter parameter in markers.Values)
 					{
-						string column = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
-						object columnValue;
-						if (odbcType == OdbcType.VarChar)
-						{
-							// For text columns, commas become dots, so decimal values written with
-							// a comma separator reach the destination with a dot.
-							columnValue = reader[column].ToString().Replace( ",", "." );
-						}
-						else
-						{
-							columnValue = reader[column];
-						}
-						commandText = bindOdbcValue(commandText, baseCommandText, (string) (enumerator.Key), odbcType, columnValue, markers);
+						destination.Parameters.Add(parameter);
 					}
+					destination.CommandText = commandText;
+					destination.ExecuteNonQuery();
 				}
-				// Cleared before every row so that parameters bound for the previous row do not
-				// pile up.
-				destination.Parameters.Clear();
-				foreach (OdbcParameter parameter in markers.Values)
-				{
-					destination.Parameters.Add(parameter);
-				}
-				destination.CommandText = commandText;
-				destination.ExecuteNonQuery();
 			}
-			reader.Close();
-			// Only the destination connection is closed; the source connection stays open.
-			destination.Connection.Close();
+			finally
+			{
+				reader.Close();
+				// Only the destination connection is closed; the source connection stays open.
+				destination.Connection.Close();
+			}
 		}
 
 		/// <summary>
@@ -617,72 +623,78 @@ namespace Cylarel.Utilities
 			Hashtable parameters = resources.getMap(copyBaseKey + ".dataBaseMap");
 			string baseCommandText = destination.CommandText;
 			OleDbDataReader reader = source.ExecuteReader();
-			while (reader.Read())
+			try
 			{
-				string commandText = baseCommandText;
-				SortedList markers = new SortedList();
-				IDictionaryEnumerator enumerator = parameters.GetEnumerator();
-				while (enumerator.MoveNext())
+				while (reader.Read())
 				{
-					string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
-					string paramValue;
-					string namedColumn;
-					OdbcType odbcType = getOdbcDbType(resources.getProperty(copyBaseKey + "." + enumerator.Key + ".sqlType"));
-					if (fieldType == "value")
+					string commandText = baseCommandText;
+					SortedList markers = new SortedList();
+					IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+					while (enumerator.MoveNext())
 					{
-						if (odbcType == OdbcType.VarChar)
+						string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
+						string paramValue;
+						string namedColumn;
+						OdbcType odbcType = getOdbcDbType(resources.getProperty(copyBaseKey + "." + enumerator.Key + ".sqlType"));
+						if (fieldType == "value")
 						{
-							paramValue = "'" + ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 ) + "'";
+							if (odbcType == OdbcType.VarChar)
+							{
+								paramValue = "'" + ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 ) + "'";
+							}
+							else
+							{
+								paramValue = ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 );
+							}
+							if (commandText.IndexOf("@" + (string) (enumerator.Key) + ",") >= 0)
+							{
+								commandText = commandText.Replace("@" + (string) (enumerator.Key) + ",", paramValue + ",");
+							}
+							else if (commandText.IndexOf("@" + (string) (enumerator.Key) + ")") >= 0)
+							{
+								commandText = commandText.Replace("@" + (string) (enumerator.Key) + ")", paramValue + ")");
+							}
 						}
 						else
 						{
-							paramValue = ((string) (enumerator.Value)).Substring( ((string) (enumerator.Value)).IndexOf(":") + 1 );
-						}
-						if (commandText.IndexOf("@" + (string) (enumerator.Key) + ",") >= 0)
-						{
-							commandText = commandText.Replace("@" + (string) (enumerator.Key) + ",", paramValue + ",");
-						}
-						else if (commandText.IndexOf("@" + (string) (enumerator.Key) + ")") >= 0)
-						{
-							commandText = commandText.Replace("@" + (string) (enumerator.Key) + ")", paramValue + ")");
+							namedColumn = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
+							object columnValue;
+							if (odbcType == OdbcType.VarChar)
+							{
+								columnValue = reader[namedColumn].ToString().Replace( ",", "." );
+							}
+							else if (reader.IsDBNull(reader.GetOrdinal(namedColumn)))
+							{
+								columnValue = 0;
+							}
+							else
+							{
+								columnValue = reader[namedColumn];
+							}
+							commandText = bindOdbcValue(commandText, baseCommandText, (string) (enumerator.Key), odbcType, columnValue, markers);
 						}
 					}
-					else
+					destination.Parameters.Clear();
+					foreach (OdbcParameter parameter in markers.Values)
 					{
-						namedColumn = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
-						object columnValue;
-						if (odbcType == OdbcType.VarChar)
-						{
-							columnValue = reader[namedColumn].ToString().Replace( ",", "." );
-						}
-						else if (reader.IsDBNull(reader.GetOrdinal(namedColumn)))
-						{
-							columnValue = 0;
-						}
-						else
-						{
-							columnValue = reader[namedColumn];
-						}
-						commandText = bindOdbcValue(commandText, baseCommandText, (string) (enumerator.Key), odbcType, columnValue, markers);
+						destination.Parameters.Add(parameter);
 					}
-				}
-				destination.Parameters.Clear();
-				foreach (OdbcParameter parameter in markers.Values)
-				{
-					destination.Parameters.Add(parameter);
-				}
-				destination.CommandText = commandText;
-				try
-				{
-					destination.ExecuteNonQuery();
-				}
-				catch (Exception)
-				{
-					throw;
+					destination.CommandText = commandText;
+					try
+					{
+						destination.ExecuteNonQuery();
+					}
+					catch (Exception)
+					{
+						throw;
+					}
 				}
 			}
-			reader.Close();
-			destination.Connection.Close();
+			finally
+			{
+				reader.Close();
+				destination.Connection.Close();
+			}
 		}
 
 		/// <summary>
@@ -703,41 +715,47 @@ namespace Cylarel.Utilities
 			try
 			{
 				OdbcDataReader reader = source.ExecuteReader();
-				while (reader.Read())
+				try
 				{
-					IDictionaryEnumerator enumerator = parameters.GetEnumerator();
-					while (enumerator.MoveNext())
+					while (reader.Read())
 					{
-						string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
-						string paramValue;
-						if (fieldType == "value")
+						IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+						while (enumerator.MoveNext())
 						{
-							paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
-						}
-						else
-						{
-							paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
-						}
+							string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
+							string paramValue;
+							if (fieldType == "value")
+							{
+								paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
+							}
+							else
+							{
+								paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
+							}
 
-						// A NULL read through ToString() is empty, so Int32 parameters get "0"
-						// instead of an empty string.
-						if (destination.Parameters[(string) (enumerator.Key)].DbType == System.Data.DbType.Int32 && paramValue == "")
-						{
-							paramValue = "0";
+							// A NULL read through ToString() is empty, so Int32 parameters get "0"
+							// instead of an empty string.
+							if (destination.Parameters[(string) (enumerator.Key)].DbType == System.Data.DbType.Int32 && paramValue == "")
+							{
+								paramValue = "0";
+							}
+							destination.Parameters[(string) (enumerator.Key)].Value = paramValue;
 						}
-						destination.Parameters[(string) (enumerator.Key)].Value = paramValue;
-					}
-					try
-					{
-						destination.ExecuteNonQuery();
-					}
-					catch (Exception)
-					{
-						throw;
+						try
+						{
+							destination.ExecuteNonQuery();
+						}
+						catch (Exception)
+						{
+							throw;
+						}
 					}
 				}
-				reader.Close();
-				destination.Connection.Close();
+				finally
+				{
+					reader.Close();
+					destination.Connection.Close();
+				}
 			}
 			catch (Exception)
 			{
@@ -775,43 +793,49 @@ namespace Cylarel.Utilities
 
 			OleDbDataReader reader = source.ExecuteReader();
 			int dataCount = 0;
-			while (reader.Read())
+			try
 			{
-				dataCount++;
-				IDictionaryEnumerator enumerator = parameters.GetEnumerator();
-				while (enumerator.MoveNext())
+				while (reader.Read())
 				{
-					string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
-					string paramValue;
-					if (fieldType == "value")
+					dataCount++;
+					IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+					while (enumerator.MoveNext())
 					{
-						paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
-					}
-					else
-					{
-						paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
-					}
+						string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
+						string paramValue;
+						if (fieldType == "value")
+						{
+							paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
+						}
+						else
+						{
+							paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
+						}
 
-					destination.Parameters["@" + (string) (enumerator.Key)].Value = paramValue;
-				}
-				try
-				{
-					destination.ExecuteNonQuery();
-				}
-				catch(Exception)
-				{
-					throw;
-				}
-				// Advances one step every Step rows. DoEvents lets the form repaint while this
-				// loop holds the UI thread.
-				if (progress != null && (dataCount % progress.Step) == 0)
-				{
-					progress.PerformStep();
-					System.Windows.Forms.Application.DoEvents();
+						destination.Parameters["@" + (string) (enumerator.Key)].Value = paramValue;
+					}
+					try
+					{
+						destination.ExecuteNonQuery();
+					}
+					catch(Exception)
+					{
+						throw;
+					}
+					// Advances one step every Step rows. DoEvents lets the form repaint while this
+					// loop holds the UI thread.
+					if (progress != null && (dataCount % progress.Step) == 0)
+					{
+						progress.PerformStep();
+						System.Windows.Forms.Application.DoEvents();
+					}
 				}
 			}
-			reader.Close();
-			destination.Connection.Close();
+			finally
+			{
+				reader.Close();
+				destination.Connection.Close();
+			}
 		}
 		/// <summary>
 		/// Copies without a progress bar.
@@ -837,35 +861,41 @@ namespace Cylarel.Utilities
 			}
 			Hashtable parameters = resources.getMap(copyBaseKey + ".dataBaseMap");
 			OdbcDataReader reader = source.ExecuteReader();
-			while (reader.Read())
+			try
 			{
-				IDictionaryEnumerator enumerator = parameters.GetEnumerator();
-				while (enumerator.MoveNext())
+				while (reader.Read())
 				{
-					string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
-					string paramValue;
-					if (fieldType == "value")
+					IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+					while (enumerator.MoveNext())
 					{
-						paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
-					}
-					else
-					{
-						paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
-					}
+						string fieldType = ((string) (enumerator.Value)).Substring(0, ((string) (enumerator.Value)).IndexOf(":"));
+						string paramValue;
+						if (fieldType == "value")
+						{
+							paramValue = ((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 );
+						}
+						else
+						{
+							paramValue = reader[((string) (enumerator.Value)).Substring(((string) (enumerator.Value)).IndexOf(":") + 1 )].ToString();
+						}
 
-					destination.Parameters["@" + (string) (enumerator.Key)].Value = paramValue;
-				}
-				try
-				{
-					destination.ExecuteNonQuery();
-				}
-				catch
-				{
-					throw;
+						destination.Parameters["@" + (string) (enumerator.Key)].Value = paramValue;
+					}
+					try
+					{
+						destination.ExecuteNonQuery();
+					}
+					catch
+					{
+						throw;
+					}
 				}
 			}
-			reader.Close();
-			destination.Connection.Close();
+			finally
+			{
+				reader.Close();
+				destination.Connection.Close();
+			}
 		}	
 	}
 
