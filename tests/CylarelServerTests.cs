@@ -270,7 +270,8 @@ namespace Tests
 				Wait.Until(() => server.Messages().Contains("<All/>"), "SendToAll");
 
 				server.Logout(6101);
-				server.SendTo(6101, "<Late/>");
+				// A logged-out server leaves the send map: sending to it fails, as to one never logged in.
+				Assert.ThrowsAny<Exception>(() => server.SendTo(6101, "<Late/>"));
 				Thread.Sleep(1500);
 				Assert.DoesNotContain("<Late/>", server.Messages());
 				Assert.Equal(new[] { "<Ping/>", "<Pong/>", "<All/>" }, server.Messages());

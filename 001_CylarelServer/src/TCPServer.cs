@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Channels.Tcp;
 
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 
 namespace Cylarel.Server
@@ -290,7 +291,10 @@ namespace Cylarel.Server
       /// <returns></returns>
       public bool Contains(string client)
       {
-        return clients.Contains(client);
+        lock (clients)
+        {
+          return clients.Contains(client);
+        }
       }
 
       /// <summary>
@@ -349,8 +353,11 @@ namespace Cylarel.Server
       {
         get
         {
-          if (clients.Contains(client))
-            return (Client)clients[client];
+          lock (clients)
+          {
+            if (clients.Contains(client))
+              return (Client)clients[client];
+          }
           return null;
         }
       }
@@ -543,6 +550,7 @@ namespace Cylarel.Server
       Logger.CommonWrite(LogLevel.INFORMATION, "TCPServer.Stop");
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public ClientListenerThread GetListener()
     {
       int minClients = 999999;
@@ -599,6 +607,7 @@ namespace Cylarel.Server
       return sel;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public ClientListenerThread GetListener(string client)
     {
       ClientListenerThread sel = null;
@@ -665,6 +674,7 @@ namespace Cylarel.Server
             Logger.CommonWrite(LogLevel.TRACE, "TCPServer.StopClient", server, port);
             cRegistrator.UnRegister(reg.PrepareMessage(logoutMessage));
             reg.RemoveClient(client.ListenEndPoint.ToString());
+            sendClients.Remove(server + ":" + port.ToString());
           }
         }
       }
