@@ -307,6 +307,7 @@ namespace ScriptRunningEngine
 		private QueueManager updateQueue;
 		private XmlElement script;
 		private bool isStopped = false;
+		private bool stopTimeUnparsable = false;
 		private int errorId = 0;
 		private int stopAfterErrors = 0;
 		
@@ -659,7 +660,8 @@ namespace ScriptRunningEngine
 			// checked.
 			if (!isStopped)
 			{
-				if (script.HasAttribute("StopTime"))
+				// An unparsable StopTime is reported once, not at every check.
+				if (script.HasAttribute("StopTime") && !stopTimeUnparsable)
 				{
 					try
 					{
@@ -672,6 +674,7 @@ namespace ScriptRunningEngine
 					}
 					catch (FormatException exception)
 					{
+						stopTimeUnparsable = true;
 						Error(script, exception);
 					}
 				}

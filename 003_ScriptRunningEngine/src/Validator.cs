@@ -117,23 +117,32 @@ namespace ScriptRunningEngine
 						// ..response is XML
 						if(xmlDoc!=null)
 						{
-							/// pointer for some node of the XML by XPath.
-							XmlNode node_2=xmlDoc.SelectSingleNode(validatorEl.GetAttribute("XPath"));
-							if(node_2!=null)
+							if(validatorEl.HasAttribute("XPath"))
 							{
-								if(node_2.Value==validatorEl.GetAttribute("Value"))
+								/// pointer for some node of the XML by XPath.
+								XmlNode node_2=xmlDoc.SelectSingleNode(validatorEl.GetAttribute("XPath"));
+								if(node_2!=null)
+								{
+									if(node_2.Value==validatorEl.GetAttribute("Value"))
+									{
+										result=false;
+										valid=false;
+										if(validatorEl.HasAttribute("ErrorMessage"))
+											statistic.Error((XmlElement)rules.ParentNode,  validatorEl.GetAttribute("ErrorMessage"), "NotValid");
+									}
+								}
+								else
 								{
 									result=false;
 									valid=false;
-									if(validatorEl.HasAttribute("ErrorMessage"))
-										statistic.Error((XmlElement)rules.ParentNode,  validatorEl.GetAttribute("ErrorMessage"), "NotValid");
+									statistic.Error((XmlElement)rules.ParentNode, "XPath: "+validatorEl.GetAttribute("XPath")+" doesn't point on the node in the XML: "+stringToValidate);
 								}
 							}
 							else
 							{
 								result=false;
 								valid=false;
-								statistic.Error((XmlElement)rules.ParentNode, "XPath: "+validatorEl.GetAttribute("XPath")+" doesn't point on the node in the XML: "+stringToValidate);
+								statistic.Error((XmlElement)rules.ParentNode, "XPath is missed in the validator.");
 							}
 						}
 							// ..response isn't XML
