@@ -1446,8 +1446,9 @@ namespace RalveTec
 				if (tcMain.SelectedTab.Equals(tpMaster))
 				{
 					// Only the first root is searched, because the Masters tree shows a single
-					// master.
-					retval	= GetTreeViewNode(statNode, tvStatistic.Nodes[0]);
+					// master; it is empty while no master is shown.
+					if (tvStatistic.Nodes.Count > 0)
+						retval	= GetTreeViewNode(statNode, tvStatistic.Nodes[0]);
 				}
 				else if (tcMain.SelectedTab.Equals(tpScripts))
 				{
@@ -1594,9 +1595,8 @@ namespace RalveTec
 					else if (update.Update.LocalName == "ScriptRunner")
 					{
 						// In the Scripts tree, runners hang under the master node inside each
-						// script root. The search therefore starts from the Master that holds a
-						// script of this name.
-						realParent	= (XmlElement)statistic.SelectSingleNode(@"//Master[Script/@Name=""" + ((XmlElement)update.Update.ParentNode).GetAttribute("Name") + @"""]");
+						// script root. The search therefore starts from the runner's own Master.
+						realParent	= (XmlElement)update.Update.ParentNode.ParentNode;
 					}
 					else
 						realParent	= (XmlElement)update.Update.ParentNode;
@@ -1638,8 +1638,8 @@ namespace RalveTec
 							iType	= 3;
 							break;
 						default:
-							iType	= 4;
-							break;
+							// UpdateTreeView makes no root for another type, so it isn't shown.
+							return;
 					}
 					TreeNode	root	= tvErrors.Nodes[iType];
 					iType			= root.Nodes.Add(new TreeNode());
