@@ -125,8 +125,7 @@ using System.IO;
 			}
 
 			string logFileName;
-			String value = "_";
-			String dateStr = value + DateTime.Now.ToString("yyyyMMdd");
+			String dateStr = "_" + DateTime.Now.ToString("yyyyMMdd");
 							logFileName = logFilePath + Path.DirectorySeparatorChar + 
 														 Path.GetFileNameWithoutExtension(baseFileName) + 
 														 dateStr +
@@ -151,8 +150,7 @@ using System.IO;
 					dateFileIndex = 1;
 					while (dateFileIndex <= Int32.MaxValue)
 					{
-						value = "_";
-						dateStr = value + DateTime.Now.ToString("yyyyMMdd") + "_" + dateFileIndex.ToString("00");
+						dateStr = "_" + DateTime.Now.ToString("yyyyMMdd") + "_" + dateFileIndex.ToString("00");
 						logFileName = logFilePath + Path.DirectorySeparatorChar + 
 													 Path.GetFileNameWithoutExtension(baseFileName) + 
 													 dateStr +

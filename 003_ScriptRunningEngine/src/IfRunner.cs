@@ -39,10 +39,10 @@ namespace ScriptRunningEngine
                     }
                     else
                     {
-                        XmlElement else1 = (XmlElement)scriptElement.SelectSingleNode("Else");
-                        if (else1 != null)
+                        XmlElement elseBlock = (XmlElement)scriptElement.SelectSingleNode("Else");
+                        if (elseBlock != null)
                         {
-                            RunBlock(else1);
+                            RunBlock(elseBlock);
                         }
                     }
                 }

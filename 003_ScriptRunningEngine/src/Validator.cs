@@ -120,10 +120,10 @@ namespace ScriptRunningEngine
 							if(validatorEl.HasAttribute("XPath"))
 							{
 								/// pointer for some node of the XML by XPath.
-								XmlNode node_2=xmlDoc.SelectSingleNode(validatorEl.GetAttribute("XPath"));
-								if(node_2!=null)
+								XmlNode node=xmlDoc.SelectSingleNode(validatorEl.GetAttribute("XPath"));
+								if(node!=null)
 								{
-									if(node_2.Value==validatorEl.GetAttribute("Value"))
+									if(node.Value==validatorEl.GetAttribute("Value"))
 									{
 										result=false;
 										valid=false;
