@@ -134,7 +134,7 @@ namespace RalveTec
 			if (!Directory.Exists(Application.StartupPath + @"\Log"))
 				Directory.CreateDirectory(Application.StartupPath + @"\Log");
 			string		adminLogFile	= Application.StartupPath + @"\Log\" + "RalveTec.log";
-			LogLevel	adminLogLevel	= LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", 4));
+			LogLevel	adminLogLevel	= LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", LogLevel.INFORMATION.Value));
 			FileLogListener	adminLogListener= new FileLogListener(adminLogFile, adminLogLevel, adminFormatter);
 			loggers.Add(adminLogListener);
 			TextBoxLogListener	guiLogListener	= new TextBoxLogListener(txtLog, adminFormatter, adminLogLevel);
@@ -1271,9 +1271,8 @@ namespace RalveTec
 						server.InitiateClient(ipAddress, port, "<Login/>");
 						server.SendTo(ipAddress, port, @"<RegisterAdmin Name=""" + Dns.GetHostName() + @"""/>");
 					}
-					catch(Exception ex)
+					catch(Exception)
 					{
-						string	exMessage = ex.Message;
 					}
 				}
 			}
@@ -1692,7 +1691,7 @@ namespace RalveTec
 							SetNodeView(child, maNode, "Script");
 						}
 						SetNodeView(root, scNode, "Script");
-						((XmlElement)addedNodes.DocumentElement).AppendChild(addedNodes.ImportNode(scNode, false));
+						addedNodes.DocumentElement.AppendChild(addedNodes.ImportNode(scNode, false));
 					}
 			}
 			else if (tcMain.SelectedTab.Equals(tpErrors))
@@ -1714,7 +1713,7 @@ namespace RalveTec
 				nudUpdateTimeout.Value	= resources.getIntegerValue("Common.GetUpdateTimeout", 60); 
 				// The combo items are in LogLevel order, so the saved number is used directly as
 				// the index, with 4 being "Information".
-				cbLogLevel.SelectedIndex= resources.getIntegerValue("Common.LogLevel", 4); 
+				cbLogLevel.SelectedIndex= resources.getIntegerValue("Common.LogLevel", LogLevel.INFORMATION.Value); 
 				txtBaseUrl.Text		= resources.getString("Target.BaseURL", ""); 
 				configuration.Master.Clear();
 				Hashtable	masters	= resources.getMap("Masters");
@@ -2236,9 +2235,8 @@ namespace RalveTec
 					else if (tcMain.SelectedTab.Equals(tpErrors))
 						rtbErrorDetail.Rtf	= sb.ToString();
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					string	s = ex.Message;
 				}
 			}
 		}
