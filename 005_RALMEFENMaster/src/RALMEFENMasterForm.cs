@@ -106,7 +106,7 @@ namespace RALMEFENMaster
 			}
 
 			string logPath = System.Windows.Forms.Application.StartupPath + "\\Log\\RALMEFENMaster.log";
-			LogLevel level = LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", 4));
+			LogLevel level = LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", LogLevel.INFORMATION.Value));
 
 			FileLogListener fLogListener = new FileLogListener(logPath, level, logFormatter);
 			listeners.Add(fLogListener);
@@ -677,9 +677,8 @@ namespace RALMEFENMaster
 						server.SendTo(hostname, port, "<MasterActive Name=\"" 
 							+ System.Net.Dns.GetHostName() + "\"/>");
 					}
-					catch(Exception ex)
+					catch(Exception)
 					{
-						string key = ex.Message;
 					}
 				}
 			}
@@ -708,7 +707,7 @@ namespace RALMEFENMaster
 					runners = 1;
 				}
 			}
-			int logLevel = 5;
+			int logLevel = LogLevel.TRACE.Value;
 
 			if(script.HasAttribute("LogLevel"))
 			{
@@ -718,7 +717,7 @@ namespace RALMEFENMaster
 				}
 				catch(FormatException)
 				{
-					logLevel = 5;
+					logLevel = LogLevel.TRACE.Value;
 				}
 			}
 
@@ -756,7 +755,7 @@ namespace RALMEFENMaster
 		}
 
 		/// <summary>
-		/// <c>UpdateStatistic</c> updates DB in ScripRunner process
+		/// <c>UpdateStatistic</c> updates DB in ScriptRunner process
 		/// Use ONLY DataTables built knowledge.. While in this method no changes
 		/// in other tables are possible..
 		/// </summary>
@@ -988,7 +987,7 @@ namespace RALMEFENMaster
 		}
 		
 		/// <summary>
-		/// <c>GetStatitistDocument</c> returns XmlDocument with all runners statistic .
+		/// <c>GetStatisticDocument</c> returns XmlDocument with all runners statistic .
 		/// </summary>
 		/// <returns>XmlDocument with the Content of Runners collection.</returns>
 		private XmlDocument GetStatisticDocument()
@@ -1039,7 +1038,7 @@ namespace RALMEFENMaster
 				this.nudTCPServerPort.Value = resources.getIntegerValue("TCPServer.Port", 5050);
 
 				// Log Level
-				this.cbLogLevel.SelectedIndex = resources.getIntegerValue("Common.LogLevel", 4);
+				this.cbLogLevel.SelectedIndex = resources.getIntegerValue("Common.LogLevel", LogLevel.INFORMATION.Value);
 
 				// Administrators information
 				configuration.Administrator.Clear();
@@ -1082,9 +1081,9 @@ namespace RALMEFENMaster
 
 				foreach(Configuration.AdministratorRow admin in configuration.Administrator)
 				{
-					XmlElement master = (XmlElement)admins.AppendChild(resources.Document.CreateElement("Admin"));
-					master.SetAttribute("Name", admin.Name);
-					master.SetAttribute("IPAddress", admin.IPAddress + ":" + admin.Port.ToString());
+					XmlElement adminNode = (XmlElement)admins.AppendChild(resources.Document.CreateElement("Admin"));
+					adminNode.SetAttribute("Name", admin.Name);
+					adminNode.SetAttribute("IPAddress", admin.IPAddress + ":" + admin.Port.ToString());
 				}
 
 				resources.Save();

@@ -14,7 +14,7 @@ namespace RALMEFENMaster {
 		public static RALMEFENMasterForm master;
 		public static Queue statisiticUpdates;
 
-		delegate void StartScriptDeligate(System.Xml.XmlElement script);
+		delegate void StartScriptDeligate(XmlElement script);
 
 		StartScriptDeligate startScript;
 
@@ -27,7 +27,7 @@ namespace RALMEFENMaster {
 			TCPServer.SendReceiveElement sre = (TCPServer.SendReceiveElement)message;
 			if (sre.message != null && sre.message.Length > 0) {
 				try{
-					System.Xml.XmlDocument xmlDoc = new XmlDocument();
+					XmlDocument xmlDoc = new XmlDocument();
 					xmlDoc.XmlResolver = null;
 					xmlDoc.LoadXml(sre.message);
 					switch(xmlDoc.DocumentElement.LocalName) {
