@@ -76,8 +76,8 @@ namespace RALMEFENMasterService
 		#region Service base members overloading
 		protected override void OnStart(string[] args)
 		{
-			Assembly a = Assembly.GetExecutingAssembly();
-			string path = Path.GetDirectoryName(a.Location) + Path.DirectorySeparatorChar;
+			Assembly assembly = Assembly.GetExecutingAssembly();
+			string path = Path.GetDirectoryName(assembly.Location) + Path.DirectorySeparatorChar;
 			XMLResourcesLoader.setBaseResourcesPath(new Uri(path));
 			resources = XMLResourcesLoader.getLoader("config.xml");
 
@@ -87,7 +87,7 @@ namespace RALMEFENMasterService
 				Directory.CreateDirectory(path+"Log");
 
 			string file = path+"Log"+"\\RALMEFENMaster.log";
-			LogLevel level = LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", 4));
+			LogLevel level = LogLevel.GetLevel(resources.getIntegerValue("Common.LogLevel", LogLevel.INFORMATION.Value));
 
 			FileLogListener writer = new FileLogListener(file, level, formatter);
 			writers.Add(writer);
@@ -100,21 +100,21 @@ namespace RALMEFENMasterService
 
 			UpdateStatisticProcessor.statisiticUpdates = new Queue();
 
-			Type t = Type.GetType("ScriptRunningEngine.UpdateStatisticProcessor,ScriptRunningEngine");
-			updateQueue = new QueueManager(t, 1);
+			Type processorType = Type.GetType("ScriptRunningEngine.UpdateStatisticProcessor,ScriptRunningEngine");
+			updateQueue = new QueueManager(processorType, 1);
 			updateQueue.Start();
 
 			admins = new Hashtable();
 			TCPMessageProcessor.admins = this.admins;
 			TCPMessageProcessor.statisiticUpdates = UpdateStatisticProcessor.statisiticUpdates;
 
-			t = Type.GetType("RALMEFENMasterService.TCPMessageProcessor");
+			processorType = Type.GetType("RALMEFENMasterService.TCPMessageProcessor");
 
 			int port = resources.getIntegerValue("TCPServer.Port", 5050);
 
 			string localAddress = resources.getString("TCPServer.LocalAddress", "");
 
-			server = new TCPServer(t, port, QueueManager.ThreadingModel.Threading, 1, QueueManager.ThreadingModel.ThreadPool, 1);
+			server = new TCPServer(processorType, port, QueueManager.ThreadingModel.Threading, 1, QueueManager.ThreadingModel.ThreadPool, 1);
 			server.LocalAddress = localAddress;
 
 			server["UpdateQueue"] = updateQueue;
@@ -125,17 +125,17 @@ namespace RALMEFENMasterService
 
 			foreach (DictionaryEntry entry in clients)
 			{
-				int n = ((string)entry.Key).IndexOf(":");
-				if (n >= 0)
+				int colon = ((string)entry.Key).IndexOf(":");
+				if (colon >= 0)
 				{
-					string host = ((string)entry.Key).Substring(0, n);
-					port = int.Parse(((string)entry.Key).Substring(n+1));
+					string host = ((string)entry.Key).Substring(0, colon);
+					port = int.Parse(((string)entry.Key).Substring(colon+1));
 					try
 					{
 						server.InitiateClient(host, port, "<Login/>");
 						server.SendTo(host, port, "<MasterActive Name=\""+Dns.GetHostName()+"\"/>");
 					}
-					catch (Exception e) {string s = e.Message;}
+					catch (Exception) {}
 				}
 
 			}
@@ -144,13 +144,13 @@ namespace RALMEFENMasterService
 
 		protected override void OnStop()
 		{
-			TCPServer.Client c;
+			TCPServer.Client admin;
 			lock (admins)
 			{
 				foreach (DictionaryEntry entry in admins)
 				{
-					c = (TCPServer.Client)entry.Value;
-					c.Send("<UnRegisterMaster/>");
+					admin = (TCPServer.Client)entry.Value;
+					admin.Send("<UnRegisterMaster/>");
 				}
 			}
 			Logger.CommonWrite(LogLevel.INFORMATION, "LoggerStopped");

@@ -38,7 +38,7 @@ namespace RALMEFENMasterService
 			if (message != null)
 			{
 				TCPServer.SendReceiveElement mes = (TCPServer.SendReceiveElement)message;
-				StringReader r;
+				StringReader reader;
 				XmlDocument doc;
 				XmlElement update;
 				if ((mes.message != null) && (mes.message.Length >0))
@@ -47,9 +47,9 @@ namespace RALMEFENMasterService
 					{
 						doc = new XmlDocument();
 						doc.XmlResolver = null;
-						r = new StringReader(mes.message);
+						reader = new StringReader(mes.message);
 						//compose xmldocument from message
-						doc.Load(r);
+						doc.Load(reader);
 						switch (doc.DocumentElement.LocalName)
 						{
 								//% RegisterAdmin
@@ -113,7 +113,6 @@ namespace RALMEFENMasterService
 					}
 					catch (Exception e)
 					{
-						string s = e.Message;
 						Logger.CommonWrite(LogLevel.ERROR, e.Message+"\n\t"+mes.message);
 					}
 				} // if
@@ -124,45 +123,45 @@ namespace RALMEFENMasterService
 		#region Script Runner wrapper
 		public void StartScriptRunner(XmlElement script)
 		{
-			int r = 1;
+			int runnerCount = 1;
 			if (script.HasAttribute("Runners"))
 			{
 				try
 				{
-					r = int.Parse(script.GetAttribute("Runners"));
+					runnerCount = int.Parse(script.GetAttribute("Runners"));
 				}
 				catch (FormatException)
 				{
-					r = 1;
+					runnerCount = 1;
 				}
 			}
-			int l = 5;
+			int logLevel = LogLevel.TRACE.Value;
 			if (script.HasAttribute("LogLevel"))
 			{
 				try
 				{
-					l = int.Parse(script.GetAttribute("LogLevel"));
+					logLevel = int.Parse(script.GetAttribute("LogLevel"));
 				}
 				catch (FormatException)
 				{
-					l = 5;
+					logLevel = LogLevel.TRACE.Value;
 				}
 			}
 
-			Assembly a = Assembly.GetExecutingAssembly();
-			string path = Path.GetDirectoryName(a.Location) + Path.DirectorySeparatorChar;
+			Assembly assembly = Assembly.GetExecutingAssembly();
+			string path = Path.GetDirectoryName(assembly.Location) + Path.DirectorySeparatorChar;
 			string runnersDir = path+"Log"+Path.DirectorySeparatorChar+"Runners"+Path.DirectorySeparatorChar;
 			GetRunnerLogFile(runnersDir, script.GetAttribute("Name"), 0);
 
-			QueueManager un = (QueueManager)queueManager["UpdateQueue"];
-			un.Enqueue(new StatisticElement(script.GetAttribute("Name"), 0, script, ""));
+			QueueManager updateQueue = (QueueManager)queueManager["UpdateQueue"];
+			updateQueue.Enqueue(new StatisticElement(script.GetAttribute("Name"), 0, script, ""));
 			if (!Directory.Exists(path+"Log"+Path.DirectorySeparatorChar+"Runners"))
 				Directory.CreateDirectory(path+"Log"+Path.DirectorySeparatorChar+"Runners");
 
 			DefaultLogFormatter customFormat = new DefaultLogFormatter("RALMEFENMasterService.RALMEFENMaster", Assembly.GetExecutingAssembly());
-			LogLevel level = LogLevel.GetLevel(l);
+			LogLevel level = LogLevel.GetLevel(logLevel);
 
-			for (int i=0; i<r; i++)
+			for (int i=0; i<runnerCount; i++)
 			{
 				ArrayList writers = new ArrayList();
 				string file = GetRunnerLogFile(runnersDir, script.GetAttribute("Name"), i);
@@ -172,7 +171,7 @@ namespace RALMEFENMasterService
 				Logger logger = new Logger();
 				logger.AddListeners(writers);
 
-				ScriptRunningThread thread = new ScriptRunningThread(script, logger, null, un);
+				ScriptRunningThread thread = new ScriptRunningThread(script, logger, null, updateQueue);
 				this.runners[thread.ID.ToString()] = thread;
 				Logger.CommonWrite(LogLevel.TRACE, "RALMEFENMaster.StartRunner", i, script.GetAttribute("Name"), thread.ID);
 			}
@@ -201,12 +200,12 @@ namespace RALMEFENMasterService
 				else
 					xpath += "]";
 			}
-			XmlNodeList l = stat.SelectNodes(xpath);
-			foreach (XmlElement runner in l)
+			XmlNodeList runnerNodes = stat.SelectNodes(xpath);
+			foreach (XmlElement runner in runnerNodes)
 			{
-				ScriptRunningThread t = (ScriptRunningThread)this.runners[runner.GetAttribute("ThreadId")];
-				if (t != null)
-					t.Stop();
+				ScriptRunningThread thread = (ScriptRunningThread)this.runners[runner.GetAttribute("ThreadId")];
+				if (thread != null)
+					thread.Stop();
 			}
 		}
 
