@@ -245,7 +245,7 @@ namespace Tests
 			File.WriteAllText(Path.Combine(scripts, "inc.xml"), "<Script Name=\"Inc\" Description=\"With an include\"><Include Path=\"" + Path.Combine(scripts, "part.xml") + "\"/><Test ID=\"2\" URL=\"echo?after\"/></Script>");
 			File.WriteAllText(Path.Combine(scripts, "long.xml"), "<Script Name=\"Long\"><Test ID=\"1\" URL=\"login\"><Delay After=\"1000\" AfterType=\"Constant\"/></Test></Script>");
 			File.WriteAllText(Path.Combine(scripts, "bad.xml"), "<Script Name=\"Bad\"><Test ID=\"1\" URL=\"xml\"/><Test ID=\"2\" URL=\"missing\"/></Script>");
-			configDir = FormHost.Config("004_RalveTec", config =>
+			configDir = FormHost.Config("RalveTec", config =>
 			{
 				FormHost.Set(config, "resources/TCPServer", "Port", adminPort.ToString());
 				FormHost.Set(config, "resources/Target", "BaseURL", site.BaseURL);
@@ -437,7 +437,7 @@ namespace Tests
 		[Fact]
 		public void StartedFromAnotherFolderLogsBesideTheProgram()
 		{
-			string dir = FormHost.Deploy("004_RalveTec", config => FormHost.Set(config, "resources/TCPServer", "Port", (nextPort++).ToString()));
+			string dir = FormHost.Deploy("RalveTec", config => FormHost.Set(config, "resources/TCPServer", "Port", (nextPort++).ToString()));
 			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(dir, "RalveTec.exe")) { WorkingDirectory = Wait.TempDir(), UseShellExecute = false };
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
 			using (Process process = Process.Start(start))

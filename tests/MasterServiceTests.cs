@@ -19,7 +19,7 @@ namespace Tests
 
 		public Service(int port, int adminPort)
 		{
-			Dir = FormHost.Deploy("006_RALMEFENMasterService", config =>
+			Dir = FormHost.Deploy("RALMEFENMasterService", config =>
 			{
 				FormHost.Set(config, "resources/TCPServer", "Port", port.ToString());
 				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);

@@ -109,7 +109,7 @@ namespace Tests
 			adminPort = nextPort++;
 			site = new Site(nextPort++);
 			admin.Value.Start(adminPort);
-			configDir = FormHost.Config("005_RALMEFENMaster", config =>
+			configDir = FormHost.Config("RALMEFENMaster", config =>
 			{
 				FormHost.Set(config, "resources/TCPServer", "Port", masterPort.ToString());
 				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
@@ -259,7 +259,7 @@ namespace Tests
 		public void MasterWindowClosedWhileAScriptRunsEndsItsProcess()
 		{
 			int port = nextPort++;
-			string dir = FormHost.Deploy("005_RALMEFENMaster", config =>
+			string dir = FormHost.Deploy("RALMEFENMaster", config =>
 			{
 				FormHost.Set(config, "resources/TCPServer", "Port", port.ToString());
 				FormHost.Set(config, "resources/Admins/Admin", "IPAddress", "localhost:" + adminPort);
